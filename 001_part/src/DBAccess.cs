@@ -3144,4 +3144,45 @@ public class DBAccess
             System.Diagnostics.EventLog.WriteEntry("uVMS", ex.Message);
         }
     }
+
+    /// <summary>
+    /// Cameras that registered users connect to their owner's "***" group
+    /// </summary>
+    public class UsersProfileDB
+    {
+        /// <summary>
+        /// Removes the owner's "***" group once it holds no camera
+        /// </summary>
+        /// <param name="Application">ASP.NET Application state variable</param>
+        /// <param name="sOwner">owner of the user's camera</param>
+        public static void DecreaseOwnedCameras(HttpApplicationState Application, string sOwner)
+        {
+            if (GetGroupCameras(Application, sOwner, "***", Definitions.VisibilityLevels.InheritFromGroup).Count > 0)
+                return;
+
+            string sVirtFolder = DeleteGroup(Application, sOwner, "***");
+            if (sVirtFolder != "")
+            {
+                AutoServerConfigLib.Manager autoServerConfigMgr = (AutoServerConfigLib.Manager)Application["AutoServerConfigCOMObject"];
+                autoServerConfigMgr.RemoveVirtualFolder(sVirtFolder + "_s");
+                autoServerConfigMgr.RemoveVirtualFolder(sVirtFolder + "_p");
+            }
+        }
+    }
+
+    /// <summary>
+    /// Settings of dynamic (user connected) cameras
+    /// </summary>
+    public class SuperCamDataDB
+    {
+        /// <summary>
+        /// Removes the camera's recording schedule
+        /// </summary>
+        /// <param name="Application">ASP.NET Application state variable</param>
+        /// <param name="sAlias">camera alias</param>
+        public static void RemoveDynamicCamSettings(HttpApplicationState Application, string sAlias)
+        {
+            RemoveScheduleItem(Application, sAlias, false, true);
+        }
+    }
 }

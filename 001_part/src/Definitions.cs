@@ -89,7 +89,25 @@ public class Definitions
         OperatorRecorder,
         RegisteredViewer,
         RegisteredCamera,
-        RegisteredViewerAndCamera
+        RegisteredViewerAndCamera,
+        /// <summary>
+        /// A searcher with no session; never stored for a user.
+        /// </summary>
+        PublicViewer
+    };
+
+    /// <summary>
+    /// The archival server's source status, as SOURCE_STATUS.Status reports it.
+    /// </summary>
+    public enum RecordingStatus
+    {
+        ready_for_scheduled_recording = 1,
+        starting_requested = 2,
+        starting = 3,
+        recording = 4,
+        partial_file_error = 6,
+        insufficient_space = 7,
+        waiting_for_recording_suitable_time_range = 10
     };
 
     public class UVMSUser

@@ -249,7 +249,7 @@ namespace ASP
                     // property string makes settings[0] throw, and the catch below logs it.
                     if (settings[0] == "DYNAMIC" || settings[0] == "RTMP")
                     {
-                        if (vis == Definitions.VisibilityLevels.vlByGroup)
+                        if (vis == Definitions.VisibilityLevels.InheritFromGroup)
                         {
                             DBAccess.GroupID gid = new DBAccess.GroupID();
                             gid.sName = sGroupName;
@@ -374,8 +374,8 @@ namespace ASP
                             }
                         }
 
-                        Definitions.VisibilityLevels vis = Definitions.VisibilityLevels.vlPrivate;
-                        Definitions.PlayerType playertype = Definitions.PlayerType.ptBySecurityGroup;
+                        Definitions.VisibilityLevels vis = Definitions.VisibilityLevels.Public;
+                        Definitions.PlayerType playertype = Definitions.PlayerType.InheritFromGroup;
                         string sCreator = "";
                         string sBindingInfo = "";
                         string sGroupName = "";
@@ -399,7 +399,7 @@ namespace ASP
                                 // For group visibility, the group's settings override the camera's
                                 // visibility and player type when the group is known. Otherwise
                                 // the camera's own values remain.
-                                if (vis == Definitions.VisibilityLevels.vlByGroup)
+                                if (vis == Definitions.VisibilityLevels.InheritFromGroup)
                                 {
                                     DBAccess.GroupID gid = new DBAccess.GroupID();
                                     gid.sName = sGroupName;
@@ -435,9 +435,9 @@ namespace ASP
                                 string sPath = "";
                                 // Private cameras record under a "\p" subfolder and all others
                                 // under "\s".
-                                string sImportButtonTooltipShare = vis == Definitions.VisibilityLevels.vlPrivate ? "\\p" : "\\s";
+                                string sImportButtonTooltipShare = vis == Definitions.VisibilityLevels.Public ? "\\p" : "\\s";
 
-                                DBAccess.GetFolders(Application, sCreator, sGroupName, ref sFolder, ref sPath);
+                                DBAccess.GetFolders(Application, sCreator, sGroupName, out sFolder, out sPath);
 
                                 // The admin COM object is shared application-wide, so the remove,
                                 // add and commit sequence runs under its lock.
@@ -578,7 +578,7 @@ namespace ASP
                             if (HLSMap[sCamera].bInProgress != bInProgress)
                             {
                                 SessionUtils.UpdateOperatorTree(Application, HLSMap[sCamera].sOperator);
-                                SessionUtils.UpdateFeedsMapOnCameraChange(Application, HLSMap[sCamera].sOperator, Definitions.VisibilityLevels.vlPrivate);
+                                SessionUtils.UpdateFeedsMapOnCameraChange(Application, HLSMap[sCamera].sOperator, Definitions.VisibilityLevels.Public);
                             }
 
                             HLSMap[sCamera].bInProgress = bInProgress;

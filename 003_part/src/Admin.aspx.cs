@@ -75,7 +75,7 @@ public partial class Admin : System.Web.UI.Page
             DropDownListlanguage.Attributes.Add("onChange", "return OnLanguageChange();");
         }
 
-        if (Session["Username"] == null || (((Definitions.UserType)Session["Usertype"]) != Definitions.UserType.UTYPE_ADMIN))
+        if (Session["Username"] == null || (((Definitions.UserType)Session["Usertype"]) != Definitions.UserType.Admin))
         {
             Response.Redirect("Default.aspx", true);
             return;

@@ -9,7 +9,7 @@ using System.Web.UI.WebControls;
 using System.Web.UI.WebControls.WebParts;
 
 
-using Definitions;
+using static Definitions;
 
 
 
@@ -112,7 +112,7 @@ public partial class Archive : System.Web.UI.Page
             m_sUsername = Session["Username"].ToString();
             ButtonLog.Visible = true;
 
-            if (((UserType)Session["Usertype"]) == UserType.Operator)
+            if (((UserType)Session["Usertype"]) == UserType.OperatorRecorder)
             {
                 m_sRecorderOperator = "1";
             }
@@ -203,7 +203,7 @@ public partial class Archive : System.Web.UI.Page
         m_sUpdateVisibility = theMultilang.GetString("IDS_UPDVIS", Session["Language"].ToString(), m_sUpdateVisibility);
 
         m_sMainLabel = theMultilang.GetString("IDS_RECVIEW", Session["Language"].ToString(), m_sMainLabel);
-        if ((Session["Username"] != null) && (((UserType)Session["Usertype"]) == UserType.Operator))
+        if ((Session["Username"] != null) && (((UserType)Session["Usertype"]) == UserType.OperatorRecorder))
         {
             m_sMainLabel = theMultilang.GetString("IDS_RECVIEWOP", Session["Language"].ToString(), "Recordings available for playback (Select rows to update or delete)");
         }

@@ -49,8 +49,8 @@ public partial class _Default : System.Web.UI.Page
             switch ((Definitions.UserType)Session["Usertype"])
             {
                 case Definitions.UserType.Admin: Response.Redirect("Admin.aspx", true); break;
-                case Definitions.UserType.Operator:
-                case Definitions.UserType.SessionOperator: Response.Redirect("Operator.aspx", true); break;
+                case Definitions.UserType.SimpleOperator:
+                case Definitions.UserType.OperatorRecorder: Response.Redirect("Operator.aspx", true); break;
             }
         }
 
@@ -67,7 +67,7 @@ public partial class _Default : System.Web.UI.Page
             LabelPwd.Visible = false;
             ButtonLog.Text = m_sButtonLogoutText;
             m_sForgotPasswordText = "";
-            if (((Definitions.UserType)Session["Usertype"] == Definitions.UserType.RegisteredUser || (Definitions.UserType)Session["Usertype"] == Definitions.UserType.Default) &&
+            if (((Definitions.UserType)Session["Usertype"] == Definitions.UserType.RegisteredViewerAndCamera || (Definitions.UserType)Session["Usertype"] == Definitions.UserType.RegisteredCamera) &&
                 Session["ExternalCamAlias"] == null)
                 m_sConnectStyle = "inline";
         }
@@ -141,7 +141,7 @@ public partial class _Default : System.Web.UI.Page
                 TextBoxUsername.Text,
                 TextBoxPwd.Text,
                 out user_type,
-                ref sUserOwner))
+                out sUserOwner))
             {
                 LabelError.Text = objLang.GetString("IDS_SERVERERROR", Session["Language"].ToString(), "Server error. Please try again later.");
                 return;
@@ -167,7 +167,7 @@ public partial class _Default : System.Web.UI.Page
             Session["Usertype"] = user_type;
             Session["Userowner"] = sUserOwner;
 
-            if (user_type != Definitions.UserType.Default)
+            if (user_type != Definitions.UserType.RegisteredCamera)
             {
                 string sUserIP = Request.ServerVariables["HTTP_X_FORWARDED_FOR"];
                 if (sUserIP == null || sUserIP == "")
@@ -203,8 +203,8 @@ public partial class _Default : System.Web.UI.Page
             {
                 switch (user_type)
                 {
-                    case Definitions.UserType.Operator:
-                    case Definitions.UserType.SessionOperator:
+                    case Definitions.UserType.SimpleOperator:
+                    case Definitions.UserType.OperatorRecorder:
                         {
                             if (!map1.ContainsKey("Operator\n" + TextBoxUsername.Text))
                             {
@@ -212,8 +212,8 @@ public partial class _Default : System.Web.UI.Page
                             }
                             break;
                         }
-                    case Definitions.UserType.RegisteredUser:
-                    case Definitions.UserType.Default:
+                    case Definitions.UserType.RegisteredViewerAndCamera:
+                    case Definitions.UserType.RegisteredCamera:
                         {
                             if (sUserOwner != "admin")
                             {

@@ -10,8 +10,7 @@ using System.Web.UI.WebControls.WebParts;
 using System.Diagnostics;
 using System.Threading;
 
-using Definitions;
-using DBLib;
+using static Definitions;
 
 
 public partial class ForgotPassword : System.Web.UI.Page

@@ -118,7 +118,7 @@ public partial class Operator : System.Web.UI.Page
 
         // Only Operator and Recorder sessions may stay. The user-type cast runs only when a
         // username exists, so the null check has to come first.
-        if (Session["Username"] == null || (((Definitions.UserType)(Session["Usertype"]) != Definitions.UserType.Operator) && ((Definitions.UserType)(Session["Usertype"]) != Definitions.UserType.Recorder)))
+        if (Session["Username"] == null || (((Definitions.UserType)(Session["Usertype"]) != Definitions.UserType.SimpleOperator) && ((Definitions.UserType)(Session["Usertype"]) != Definitions.UserType.OperatorRecorder)))
         {
             // Passing true ends the response here, so the code below never runs for a rejected
             // session.
@@ -126,7 +126,7 @@ public partial class Operator : System.Web.UI.Page
             return;
         }
 
-        if ((Definitions.UserType)(Session["Usertype"]) == Definitions.UserType.Recorder)
+        if ((Definitions.UserType)(Session["Usertype"]) == Definitions.UserType.OperatorRecorder)
 	{
             m_sRecorderOperator = "1";
 	}

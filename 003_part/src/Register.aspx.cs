@@ -9,8 +9,7 @@ using System.Web.UI.WebControls.WebParts;
 
 using System.Diagnostics;
 
-using Definitions;
-using DBLib;
+using static Definitions;
 
 
 public partial class Register : System.Web.UI.Page
@@ -22,7 +21,7 @@ public partial class Register : System.Web.UI.Page
 	
     protected void Page_Load(object sender, EventArgs e)
     {
-        if ((Session["Username"] == null) || ((((UserType)Session["Usertype"]) != UserType.OperatorNoRecording) && (((UserType)Session["Usertype"]) != UserType.Operator) && (((UserType)Session["Usertype"]) != UserType.Root)))
+        if ((Session["Username"] == null) || ((((UserType)Session["Usertype"]) != UserType.SimpleOperator) && (((UserType)Session["Usertype"]) != UserType.OperatorRecorder) && (((UserType)Session["Usertype"]) != UserType.Admin)))
         {
             m_sSuccess = "ERROR";
             return;
@@ -101,7 +100,7 @@ public partial class Register : System.Web.UI.Page
 
     protected void ButtonRegister_Click(object sender, EventArgs e)
     {
-        if ((Session["Username"] == null) || ((((UserType)Session["Usertype"]) != UserType.OperatorNoRecording) && (((UserType)Session["Usertype"]) != UserType.Operator) && (((UserType)Session["Usertype"]) != UserType.Root)))
+        if ((Session["Username"] == null) || ((((UserType)Session["Usertype"]) != UserType.SimpleOperator) && (((UserType)Session["Usertype"]) != UserType.OperatorRecorder) && (((UserType)Session["Usertype"]) != UserType.Admin)))
         {
             return;
         }
@@ -152,7 +151,7 @@ public partial class Register : System.Web.UI.Page
                 return;
             }
 
-            if (((UserType)Session["Usertype"]) != UserType.Root) // not allowed
+            if (((UserType)Session["Usertype"]) != UserType.Admin) // not allowed
             {
                 if (RadioButtonOpRec.Visible == true)
                 {
@@ -185,26 +184,26 @@ public partial class Register : System.Web.UI.Page
             {
                 if (RadioButtonOpRec.Checked == true)
                 {
-                    utTemp = UserType.Operator;
+                    utTemp = UserType.OperatorRecorder;
                 }
                 else
                 {
-                    utTemp = UserType.OperatorNoRecording;
+                    utTemp = UserType.SimpleOperator;
                 }
             }
             else
             {
                 if ((CheckBoxView.Checked == true) && (CheckBoxConnect.Checked == true))
                 {
-                    utTemp = UserType.RegisteredUser;
+                    utTemp = UserType.RegisteredViewerAndCamera;
                 }
                 else if ((CheckBoxView.Checked == true) && (CheckBoxConnect.Checked == false))
                 {
-                    utTemp = UserType.ViewOnly;
+                    utTemp = UserType.RegisteredViewer;
                 }
                 else // Checkbox2 must be checked so no need to check
                 {
-                    utTemp = UserType.PublishOnly;
+                    utTemp = UserType.RegisteredCamera;
                 }
 
             }
@@ -212,7 +211,7 @@ public partial class Register : System.Web.UI.Page
             DBAccess.AddNewUser(Application, TextBoxUsername.Text, TextBoxPWD.Text, sOrgName, TextBoxFirstName.Text, TextBoxLastName.Text, TextBoxEmail.Text, sUserInfo,
                 Session["Username"].ToString(), utTemp, sSecretWord, sURL);
 
-            if ((utTemp == UserType.Operator) || (utTemp == UserType.OperatorNoRecording))
+            if ((utTemp == UserType.OperatorRecorder) || (utTemp == UserType.SimpleOperator))
             {
                 SessionUtils.UpdateOperatorTree(Application, TextBoxUsername.Text);
             }
@@ -222,7 +221,7 @@ public partial class Register : System.Web.UI.Page
             }
             m_sSuccess = theMultilang.GetString("IDS_REGISTERED", Session["Language"].ToString(), "User registered");
 
-            if ((utTemp == UserType.Operator) || (utTemp == UserType.OperatorNoRecording))
+            if ((utTemp == UserType.OperatorRecorder) || (utTemp == UserType.SimpleOperator))
             {
                 DBAccess.AddToSysLog(Application, Session["Username"].ToString(), "Create Operator: " + TextBoxUsername.Text);
             }

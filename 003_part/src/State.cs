@@ -38,15 +38,15 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
             for (int i = 0; i < sCurrMessages.Length; i++) {
                 if (sCurrMessages[i].IndexOf("GetPublicFeeds") == 0) {
                     String sSessionOwner = "PublicUsers\n"; String sUserOwner = "";
-                    Definitions.VisibilityLevels eVisLevel = Definitions.VisibilityLevels.vlPublic;
+                    Definitions.VisibilityLevels eVisLevel = Definitions.VisibilityLevels.Public;
                     if (Session["Username"] != null) {
-                        if (((Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntExternalUser) &&
-                            ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntCamera2) && ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntCamera1)) {
+                        if (((Definitions.UserType)Session["Usertype"] != Definitions.UserType.RegisteredViewer) &&
+                            ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.RegisteredViewerAndCamera) && ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.RegisteredCamera)) {
                             Response.Write("ERROR");
                             break;
                         }
-                        if ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntCamera1) {
-                            eVisLevel = Definitions.VisibilityLevels.vlRegistered;
+                        if ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.RegisteredCamera) {
+                            eVisLevel = Definitions.VisibilityLevels.RegisteredViewers;
                             sUserOwner = Session["Userowner"].ToString();
                             if (sUserOwner == "admin")
                                 sSessionOwner = "GlobalRegisteredUsers\n";
@@ -84,8 +84,8 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                 }
                 else if (sCurrMessages[i].IndexOf("GetOperatorFeeds") == 0) {
                     if ((Session["Username"] == null) ||
-                        (((Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntOwner) &&
-                        ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntCameraFeed))) {
+                        (((Definitions.UserType)Session["Usertype"] != Definitions.UserType.SimpleOperator) &&
+                        ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.OperatorRecorder))) {
                         Response.Write("ERROR:Redirect"); break;
                     }
                     String sSessionOwner = "Operator\n" + Session["Username"].ToString();
@@ -106,8 +106,8 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                 }
                 else if (sCurrMessages[i].IndexOf("GetOperatorTree") == 0) {
                     if ((Session["Username"] == null) ||
-                        (((Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntOwner) &&
-                        ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntCameraFeed))) {
+                        (((Definitions.UserType)Session["Usertype"] != Definitions.UserType.SimpleOperator) &&
+                        ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.OperatorRecorder))) {
                         Response.Write("ERROR:Redirect"); break;
                     }
                     String sSessionOwner = "Operator\n" + Session["Username"].ToString();
@@ -127,7 +127,7 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                     }
                 }
                 else if (sCurrMessages[i].IndexOf("StartRecording") == 0) {
-                    if ((Session["Username"] == null) || ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntCameraFeed)) {
+                    if ((Session["Username"] == null) || ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.OperatorRecorder)) {
                         Response.Write("ERROR:Redirect"); break;
                     }
                     String[] sArgs = sCurrMessages[i].Substring(14).Split(Definitions.m_MessageFieldSeparator, StringSplitOptions.RemoveEmptyEntries);
@@ -149,7 +149,7 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                     }
                     DBAccess.AddToSysLog(Application, Session["Username"].ToString(), "Start Recording: " + sArgs[2] + "/" + sArgs[3] + " (Alias: " + sArgs[0] + ")");
                     Definitions.VisibilityLevels eVisLevel = (Definitions.VisibilityLevels)Convert.ToInt32(sArgs[5]);
-                    String sArchData = (eVisLevel == Definitions.VisibilityLevels.vlPublic ? "\\p" : "\\s");
+                    String sArchData = (eVisLevel == Definitions.VisibilityLevels.Public ? "\\p" : "\\s");
                     Definitions.PlayerType ePlayerType = (Definitions.PlayerType)Convert.ToInt32(sArgs[11]);
 
                     int nSplitSec = 60;
@@ -162,7 +162,7 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
 
                     try {
                         String sGroupNum = ""; String sGroupName = "";
-                        DBAccess.GetFolders(Application, sArgs[1], sArgs[2], ref sGroupNum, ref sGroupName);
+                        DBAccess.GetFolders(Application, sArgs[1], sArgs[2], out sGroupNum, out sGroupName);
                         UArchivalAdminLib.UArchivalAdmin UAAdmin =
                             (UArchivalAdminLib.UArchivalAdmin)Application["ArchivalAdminCOMObject"];
                         lock (UAAdmin) {
@@ -218,8 +218,8 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                 }
                 else if (sCurrMessages[i].IndexOf("StopRecording") == 0) {
                     if ((Session["Username"] == null) || 
-                        (((Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntAdmin)   &&
-                        ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntCameraFeed))) {
+                        (((Definitions.UserType)Session["Usertype"] != Definitions.UserType.Admin)   &&
+                        ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.OperatorRecorder))) {
                         Response.Write("ERROR:Redirect"); break;
                     }
                     String[] sArgs = sCurrMessages[i].Substring(13).Split(Definitions.m_MessageFieldSeparator, StringSplitOptions.RemoveEmptyEntries);
@@ -237,20 +237,20 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                     SessionUtils.UpdateOperatorTree(Application, sArgs[1]);
                 }
                 else if (sCurrMessages[i].IndexOf("NewCamera") == 0) {
-                    if ((Session["Username"] == null) || ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntOwner &&
-                        (Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntCameraFeed)) {
+                    if ((Session["Username"] == null) || ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.SimpleOperator &&
+                        (Definitions.UserType)Session["Usertype"] != Definitions.UserType.OperatorRecorder)) {
                         Response.Write("ERROR:Redirect"); break;
                     }
                     String[] sArgs = sCurrMessages[i].Substring(9).Split(Definitions.m_MessageFieldSeparator, StringSplitOptions.RemoveEmptyEntries);
                     int nAuth = 2;
                     Definitions.VisibilityLevels egVisLevel = (Definitions.VisibilityLevels)Convert.ToInt32(sArgs[4]);
                     Definitions.VisibilityLevels eFeedsMapVis = egVisLevel;
-                    if (eFeedsMapVis == Definitions.VisibilityLevels.vlGroupDefined)
+                    if (eFeedsMapVis == Definitions.VisibilityLevels.InheritFromGroup)
                         eFeedsMapVis = (Definitions.VisibilityLevels)Convert.ToInt32(sArgs[5]);
-                    if (eFeedsMapVis != Definitions.VisibilityLevels.vlPublic)
+                    if (eFeedsMapVis != Definitions.VisibilityLevels.Public)
                         nAuth = 4;
                     Definitions.PlayerType ePlayerType = (Definitions.PlayerType)Convert.ToInt32(sArgs[7]);
-                    if (egVisLevel == Definitions.VisibilityLevels.vlGroupDefined) ePlayerType = Definitions.PlayerType.ptInherit;
+                    if (egVisLevel == Definitions.VisibilityLevels.InheritFromGroup) ePlayerType = Definitions.PlayerType.InheritFromGroup;
 
                     try {
                         if (DBAccess.GetTotalCameras(Application) >= 5) {
@@ -276,8 +276,8 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                     SessionUtils.UpdateFeedsMapOnCameraChange(Application, sArgs[0], eFeedsMapVis);
                 }
                 else if (sCurrMessages[i].IndexOf("UpdateCamera") == 0) {
-                    if ((Session["Username"] == null) || ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntOwner &&
-                        (Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntCameraFeed)) {
+                    if ((Session["Username"] == null) || ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.SimpleOperator &&
+                        (Definitions.UserType)Session["Usertype"] != Definitions.UserType.OperatorRecorder)) {
                         Response.Write("ERROR:Redirect"); break;
                     }
                     String[] sArgs = sCurrMessages[i].Substring(12).Split(Definitions.m_MessageFieldSeparator, StringSplitOptions.RemoveEmptyEntries);
@@ -286,12 +286,12 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                     Definitions.VisibilityLevels egVisLevel = (Definitions.VisibilityLevels)Convert.ToInt32(sArgs[6]);
                     Definitions.VisibilityLevels eFeedsMapVisOld = (Definitions.VisibilityLevels)Convert.ToInt32(sArgs[8]);
                     Definitions.VisibilityLevels eFeedsMapVis = egVisLevel;
-                    if (eFeedsMapVis == Definitions.VisibilityLevels.vlGroupDefined)
+                    if (eFeedsMapVis == Definitions.VisibilityLevels.InheritFromGroup)
                         eFeedsMapVis = (Definitions.VisibilityLevels)Convert.ToInt32(sArgs[7]);
-                    if (eFeedsMapVis != Definitions.VisibilityLevels.vlPublic)
+                    if (eFeedsMapVis != Definitions.VisibilityLevels.Public)
                         nAuth = 4;
                     Definitions.PlayerType ePlayerType = (Definitions.PlayerType)Convert.ToInt32(sArgs[10]);
-                    if (egVisLevel == Definitions.VisibilityLevels.vlGroupDefined) ePlayerType = Definitions.PlayerType.ptInherit;
+                    if (egVisLevel == Definitions.VisibilityLevels.InheritFromGroup) ePlayerType = Definitions.PlayerType.InheritFromGroup;
                     try {
                         AutoServerConfigLib.Manager m_AutoServerManager =
                             (AutoServerConfigLib.Manager)Application["AutoServerConfigCOMObject"];
@@ -353,14 +353,14 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                         SessionUtils.UpdateFeedsMapOnCameraChange(Application, sArgs[1], eFeedsMapVisOld);
                 }
                 else if (sCurrMessages[i].IndexOf("DeleteCamera") == 0) {
-                    if ((Session["Username"] == null) || ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntOwner &&
-                        (Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntCameraFeed)) {
+                    if ((Session["Username"] == null) || ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.SimpleOperator &&
+                        (Definitions.UserType)Session["Usertype"] != Definitions.UserType.OperatorRecorder)) {
                         Response.Write("ERROR:Redirect"); break;
                     }
                     String[] sArgs = sCurrMessages[i].Substring(12).Split(Definitions.m_MessageFieldSeparator, StringSplitOptions.RemoveEmptyEntries);
                     DBAccess.AddToSysLog(Application, Session["Username"].ToString(), "Delete Camera: " + sArgs[3]);
                     Definitions.VisibilityLevels eFeedsMapOldVis = (Definitions.VisibilityLevels)Convert.ToInt32(sArgs[4]);
-                    if (eFeedsMapOldVis == Definitions.VisibilityLevels.vlGroupDefined)
+                    if (eFeedsMapOldVis == Definitions.VisibilityLevels.InheritFromGroup)
                         eFeedsMapOldVis = (Definitions.VisibilityLevels)Convert.ToInt32(sArgs[5]);
                     try {
                         DBAccess.DeleteCamera(Application, sArgs[3]);
@@ -387,8 +387,8 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                     SessionUtils.UpdateFeedsMapOnCameraChange(Application, sArgs[0], eFeedsMapOldVis);
                 }
                 else if (sCurrMessages[i].IndexOf("NewGroup") == 0) {
-                    if ((Session["Username"] == null) || ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntOwner &&
-                        (Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntCameraFeed)) {
+                    if ((Session["Username"] == null) || ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.SimpleOperator &&
+                        (Definitions.UserType)Session["Usertype"] != Definitions.UserType.OperatorRecorder)) {
                         Response.Write("ERROR:Redirect"); break;
                     }
                     String[] sArgs = sCurrMessages[i].Substring(8).Split(Definitions.m_MessageFieldSeparator, StringSplitOptions.RemoveEmptyEntries);
@@ -408,8 +408,8 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                     SessionUtils.UpdateOperatorTree(Application, sArgs[0]);
                 }
                 else if (sCurrMessages[i].IndexOf("UpdateGroup") == 0) {
-                    if ((Session["Username"] == null) || ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntOwner &&
-                        (Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntCameraFeed)) {
+                    if ((Session["Username"] == null) || ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.SimpleOperator &&
+                        (Definitions.UserType)Session["Usertype"] != Definitions.UserType.OperatorRecorder)) {
                         Response.Write("ERROR:Redirect"); break;
                     }
                     String[] sArgs = sCurrMessages[i].Substring(11).Split(Definitions.m_MessageFieldSeparator, StringSplitOptions.RemoveEmptyEntries);
@@ -417,17 +417,17 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                     Definitions.VisibilityLevels egVisLevel = (Definitions.VisibilityLevels)Convert.ToInt32(sArgs[5]);
                     Definitions.VisibilityLevels egVisLevelOld = (Definitions.VisibilityLevels)Convert.ToInt32(sArgs[6]);
                     int nAuth = 2;
-                    if (egVisLevel != Definitions.VisibilityLevels.vlPublic)
+                    if (egVisLevel != Definitions.VisibilityLevels.Public)
                         nAuth = 4;
                     Definitions.PlayerType ePlayerType = (Definitions.PlayerType)Convert.ToInt32(sArgs[7]);
 
                     try {
                         DBAccess.UpdateGroup(Application, sArgs[0], sArgs[1], sArgs[2], sArgs[3], egVisLevel, ePlayerType);
-                        List<Definitions.CameraBaseData> listCameras = DBAccess.GetGroupCameras(Application, sArgs[0], sArgs[2], Definitions.VisibilityLevels.vlGroupDefined);
+                        List<Definitions.CameraBaseData> listCameras = DBAccess.GetGroupCameras(Application, sArgs[0], sArgs[2], Definitions.VisibilityLevels.InheritFromGroup);
                         foreach (Definitions.CameraBaseData tmpItem in listCameras) {
                             if (sArgs[1] != sArgs[2]) //Rename, need to do it fist before updating feedsmaps below because they use oldgroup name
                                 DBAccess.UpdateCameraNewGroupName(Application, tmpItem.sAlias, sArgs[1]);
-                            if (egVisLevelOld != egVisLevel && tmpItem.Vis == Definitions.VisibilityLevels.vlGroupDefined) {
+                            if (egVisLevelOld != egVisLevel && tmpItem.Vis == Definitions.VisibilityLevels.InheritFromGroup) {
                                 AutoServerConfigLib.Manager m_AutoServerManager =
                                 (AutoServerConfigLib.Manager)Application["AutoServerConfigCOMObject"];
                                 m_AutoServerManager.SetResourceAuthentication(tmpItem.sAlias, nAuth, 0);
@@ -447,8 +447,8 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                         SessionUtils.UpdateFeedsMapOnCameraChange(Application, sArgs[0], egVisLevelOld);
                 }
                 else if (sCurrMessages[i].IndexOf("DeleteGroup") == 0) {
-                    if ((Session["Username"] == null) || ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntOwner &&
-                        (Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntCameraFeed)) {
+                    if ((Session["Username"] == null) || ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.SimpleOperator &&
+                        (Definitions.UserType)Session["Usertype"] != Definitions.UserType.OperatorRecorder)) {
                         Response.Write("ERROR:Redirect"); break;
                     }
                     String[] sArgs = sCurrMessages[i].Substring(11).Split(Definitions.m_MessageFieldSeparator, StringSplitOptions.RemoveEmptyEntries);
@@ -500,7 +500,7 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                 else if (sCurrMessages[i].IndexOf("GetRecordings") == 0) {
                     String[] sArgs = sCurrMessages[i].Substring(13).Split(Definitions.m_MessageFieldSeparator, StringSplitOptions.RemoveEmptyEntries);
                     String sSessionOwner = ""; String sSessionOwner2 = ""; 
-                    Definitions.UserType eSessionUsertype = 0;
+                    Definitions.UserType eSessionUsertype = Definitions.UserType.PublicViewer;
                     if (Session["Username"] != null) {
                         sSessionOwner = Session["Username"].ToString();
                         sSessionOwner2 = Session["Userowner"].ToString();
@@ -511,7 +511,7 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                     Response.Write("RecordingsList" + sOpData + Definitions.m_MessagesSeparator[0]);
                 }
                 else if (sCurrMessages[i].IndexOf("DeleteRecordings") == 0) {
-                    if ((Session["Username"] == null) || ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntCameraFeed)){
+                    if ((Session["Username"] == null) || ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.OperatorRecorder)){
                         Response.Write("ERROR"); break;
                     }
                     DBAccess.AddToSysLog(Application, Session["Username"].ToString(), "Delete Recordings");
@@ -530,7 +530,7 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                     }
                 }
                 else if (sCurrMessages[i].IndexOf("UpdateRecordings") == 0) {
-                    if ((Session["Username"] == null) || ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntCameraFeed)){
+                    if ((Session["Username"] == null) || ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.OperatorRecorder)){
                         Response.Write("ERROR"); break;
                     }
                     DBAccess.AddToSysLog(Application, Session["Username"].ToString(), "Update Recordings");
@@ -549,16 +549,16 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                             String sFilePath = ""; String sOperator = "";
                             DBAccess.GetFile(Application, sCurrItem[0], ref sFilePath, ref sOperator);
                             if (sFilePath != "") {
-                                if (sOperator != "admin" || egVisNew != Definitions.VisibilityLevels.vlPrivate) {
+                                if (sOperator != "admin" || egVisNew != Definitions.VisibilityLevels.OperatorOwnerOnly) {
                                     if (sOperator == Session["Username"].ToString() || sOperator == "admin") {
                                         String sNewFilePath = sFilePath;
-                                        if ((egVisNew == Definitions.VisibilityLevels.vlPublic && egVisOld != Definitions.VisibilityLevels.vlPublic) ||
-                                            (egVisNew != Definitions.VisibilityLevels.vlPublic && egVisOld == Definitions.VisibilityLevels.vlPublic)) {
+                                        if ((egVisNew == Definitions.VisibilityLevels.Public && egVisOld != Definitions.VisibilityLevels.Public) ||
+                                            (egVisNew != Definitions.VisibilityLevels.Public && egVisOld == Definitions.VisibilityLevels.Public)) {
                                             try{
                                                 int nSlashPos = sFilePath.LastIndexOf("\\");
                                                 String sNewFileName = sFilePath.Substring(nSlashPos + 1);
                                                 String sNewFolder = sFilePath.Substring(0, nSlashPos);
-                                                if (egVisOld == Definitions.VisibilityLevels.vlPublic)
+                                                if (egVisOld == Definitions.VisibilityLevels.Public)
                                                     sNewFolder = sNewFolder.Replace("p\\127.0.0.1\\uVMS_", "s\\127.0.0.1\\uVMS_");
                                                 else
                                                     sNewFolder = sNewFolder.Replace("s\\127.0.0.1\\uVMS_", "p\\127.0.0.1\\uVMS_");
@@ -579,7 +579,7 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                     }
                 }
                 else if (sCurrMessages[i].IndexOf("DownloadFile") == 0) {
-                    if ((Session["Username"] == null) || ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntCameraFeed)){
+                    if ((Session["Username"] == null) || ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.OperatorRecorder)){
                         break;
                     }
                     DBAccess.AddToSysLog(Application, Session["Username"].ToString(), "Download file");
@@ -610,7 +610,7 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                     }
                 }
                 else if (sCurrMessages[i].IndexOf("GetAdminTree") == 0) {
-                    if ((Session["Username"] == null) || ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntAdmin)) {
+                    if ((Session["Username"] == null) || ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.Admin)) {
                         Response.Write("ERROR:Redirect"); break;
                     }
                     String sCurTreeData = sCurrMessages[i].Substring(18);
@@ -630,7 +630,7 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
 
                 }
                 else if (sCurrMessages[i].IndexOf("NewAdminGroup") == 0) {
-                    if ((Session["Username"] == null) || ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntAdmin)) {
+                    if ((Session["Username"] == null) || ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.Admin)) {
                         Response.Write("ERROR:Redirect"); break;
                     }
                     String sGroupName = sCurrMessages[i].Substring(13);
@@ -638,7 +638,7 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                     try {
                         String sNumber = ""; String sName = "";
                         SessionUtils.EnsureVirtualFolder(Application, sGroupName, ref sNumber, ref sName);
-                        DBAccess.AddNewGroup(Application, "admin", sGroupName, "none", Definitions.VisibilityLevels.vlRecorders, sName, sNumber, Definitions.PlayerType.ptUnrealVideo);
+                        DBAccess.AddNewGroup(Application, "admin", sGroupName, "none", Definitions.VisibilityLevels.Operators, sName, sNumber, Definitions.PlayerType.UMPUnicastTCP);
                     }
                     catch (Exception ex) {
                         Response.Write("ERROR:" + mlLang.GetString("IDS_SERVERERROR", Session["Language"].ToString(), "Server error. Please try again later."));
@@ -648,7 +648,7 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                     SessionUtils.UpdateOperatorTree(Application, "admin");
                 }
                 else if (sCurrMessages[i].IndexOf("AdminUpdateGroup") == 0) {
-                    if ((Session["Username"] == null) || ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntAdmin)) {
+                    if ((Session["Username"] == null) || ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.Admin)) {
                         Response.Write("ERROR:Redirect"); break;
                     }
                     String[] sArgs = sCurrMessages[i].Substring(16).Split(Definitions.m_MessageFieldSeparator, StringSplitOptions.RemoveEmptyEntries);
@@ -658,7 +658,7 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                         SessionUtils.EnsureVirtualFolder(Application, sArgs[1], ref sNumber, ref sName);
                         DBAccess.UpdateGroup(Application, sArgs[0], sArgs[1], sArgs[2], sNumber, sName);
                         if (sArgs[1] != sArgs[2]) { //Rename, need to do it after updating virtual folders for feedsmap update
-                            List<Definitions.CameraBaseData> listCameras = DBAccess.GetGroupCameras(Application, sArgs[0], sArgs[2], Definitions.VisibilityLevels.vlGroupDefined);
+                            List<Definitions.CameraBaseData> listCameras = DBAccess.GetGroupCameras(Application, sArgs[0], sArgs[2], Definitions.VisibilityLevels.InheritFromGroup);
                             foreach (Definitions.CameraBaseData tmpItem in listCameras)
                                 DBAccess.UpdateCameraNewGroupName(Application, tmpItem.sAlias, sArgs[1]);    
                         }
@@ -671,13 +671,13 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                     SessionUtils.UpdateOperatorTree(Application, sArgs[0]);
                 }
                 else if (sCurrMessages[i].IndexOf("AdminDeleteGroup") == 0) {
-                    if ((Session["Username"] == null) || ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntAdmin)) {
+                    if ((Session["Username"] == null) || ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.Admin)) {
                         Response.Write("ERROR:Redirect"); break;
                     }
                     String sGroupName = sCurrMessages[i].Substring(16);
                     DBAccess.AddToSysLog(Application, Session["Username"].ToString(), "Delete Admin Group: " + sGroupName);
                     try {
-                        List<Definitions.CameraBaseData> listCameras = DBAccess.GetGroupCameras(Application, "admin", sGroupName, Definitions.VisibilityLevels.vlGroupDefined);
+                        List<Definitions.CameraBaseData> listCameras = DBAccess.GetGroupCameras(Application, "admin", sGroupName, Definitions.VisibilityLevels.InheritFromGroup);
                         bool bCams = (listCameras.Count > 0);
                         UArchivalControlClass ArchCntrl = new UArchivalControlClass();
                         foreach (Definitions.CameraBaseData tmpItem in listCameras) {
@@ -728,15 +728,15 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                     SessionUtils.UpdateOperatorTree(Application, "admin");
                 }
                 else if (sCurrMessages[i].IndexOf("AdminUpdateOperator") == 0) {
-                    if ((Session["Username"] == null) || ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntAdmin)) {
+                    if ((Session["Username"] == null) || ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.Admin)) {
                         Response.Write("ERROR:Redirect"); break;
                     }
                     String[] sArgs = sCurrMessages[i].Substring(19).Split(Definitions.m_MessageFieldSeparator, StringSplitOptions.RemoveEmptyEntries);
                     DBAccess.AddToSysLog(Application, Session["Username"].ToString(), "Admin Update Operator Rights: " + sArgs[0]);
                     try {
-                        Definitions.UserType eNewOpType = Definitions.UserType.ntOwner;
+                        Definitions.UserType eNewOpType = Definitions.UserType.SimpleOperator;
                         if (sArgs[1] == "1")
-                            eNewOpType = Definitions.UserType.ntCameraFeed;
+                            eNewOpType = Definitions.UserType.OperatorRecorder;
                         DBAccess.UpdateUserType(Application, sArgs[0], eNewOpType);
                         //Cleanup session in case user is logged in
                         Dictionary<String, System.Web.SessionState.HttpSessionState> UserSessionsMap = (Dictionary<String, System.Web.SessionState.HttpSessionState>)Application["UserSessionsMap"];
@@ -754,7 +754,7 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                     SessionUtils.UpdateOperatorTree(Application, "admin");
                 }
                 else if (sCurrMessages[i].IndexOf("AdminDeleteOperator") == 0) {
-                    if ((Session["Username"] == null) || ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntAdmin)) {
+                    if ((Session["Username"] == null) || ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.Admin)) {
                         Response.Write("ERROR:Redirect"); break;
                     }
                     String[] sArgs = sCurrMessages[i].Substring(19).Split(Definitions.m_MessageFieldSeparator, StringSplitOptions.RemoveEmptyEntries);
@@ -766,7 +766,7 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                         bool bCams = false;
                         UArchivalControlClass ArchCntrl = new UArchivalControlClass();
                         foreach (String sGroup in ListGroups) {
-                            List<Definitions.CameraBaseData> listCameras = DBAccess.GetGroupCameras(Application, sOperator, sGroup, Definitions.VisibilityLevels.vlGroupDefined);
+                            List<Definitions.CameraBaseData> listCameras = DBAccess.GetGroupCameras(Application, sOperator, sGroup, Definitions.VisibilityLevels.InheritFromGroup);
                             bCams = bCams || (listCameras.Count > 0);
                             foreach (Definitions.CameraBaseData tmpItem in listCameras) {
                                 DBAccess.DeleteCamera(Application, tmpItem.sAlias);
@@ -840,7 +840,7 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                     SessionUtils.UpdateOperatorTree(Application, "admin");
                 }
                 else if (sCurrMessages[i].IndexOf("PerformCleanup") == 0) {
-                    if ((Session["Username"] == null) || ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntAdmin)) {
+                    if ((Session["Username"] == null) || ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.Admin)) {
                         Response.Write("ERROR:Redirect"); break;
                     }
                     String sDate = sCurrMessages[i].Substring(14);
@@ -867,7 +867,7 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                     SessionUtils.UpdateOperatorTree(Application, "admin");
                 }
                 else if (sCurrMessages[i].IndexOf("AdminViewSysLog") == 0) {
-                    if ((Session["Username"] == null) || ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntAdmin)) {
+                    if ((Session["Username"] == null) || ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.Admin)) {
                         Response.Write("ERROR:Redirect"); break;
                     }
                     String sLastLogID = sCurrMessages[i].Substring(15);
@@ -876,7 +876,7 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                     SessionUtils.UpdateOperatorTree(Application, "admin");
                 }
                 else if (sCurrMessages[i].IndexOf("AdminDeleteSysLog") == 0) {
-                    if ((Session["Username"] == null) || ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntAdmin)) {
+                    if ((Session["Username"] == null) || ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.Admin)) {
                         Response.Write("ERROR:Redirect"); break;
                     }
                     DBAccess.DeleteSysLog(Application, -1);
@@ -884,9 +884,9 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                     SessionUtils.UpdateOperatorTree(Application, "admin");
                 }
                 else if (sCurrMessages[i].IndexOf("GetRegUsers") == 0) {
-                    if ((Session["Username"] == null) || (((Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntOwner) &&
-                        ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntCameraFeed) &&
-                        ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntAdmin))) {
+                    if ((Session["Username"] == null) || (((Definitions.UserType)Session["Usertype"] != Definitions.UserType.SimpleOperator) &&
+                        ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.OperatorRecorder) &&
+                        ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.Admin))) {
                         Response.Write("ERROR"); break;
                     }
                     String sCurrTime = sCurrMessages[i].Substring(17);
@@ -897,9 +897,9 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                     }
                 }
                 else if (sCurrMessages[i].IndexOf("DeleteRegUser") == 0) {
-                    if ((Session["Username"] == null) || (((Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntOwner) &&
-                        ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntCameraFeed) &&
-                        ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntAdmin))) {
+                    if ((Session["Username"] == null) || (((Definitions.UserType)Session["Usertype"] != Definitions.UserType.SimpleOperator) &&
+                        ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.OperatorRecorder) &&
+                        ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.Admin))) {
                         Response.Write("ERROR"); break;
                     }
                     String sUserToDel = sCurrMessages[i].Substring(13);
@@ -915,9 +915,9 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                     Application["LastExternalUserUpdate"] = System.DateTime.Now.ToString();
                 }
                 else if (sCurrMessages[i].IndexOf("UpdateRegUser") == 0) {
-                    if ((Session["Username"] == null) || (((Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntOwner) &&
-                        ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntCameraFeed) &&
-                        ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntAdmin))) {
+                    if ((Session["Username"] == null) || (((Definitions.UserType)Session["Usertype"] != Definitions.UserType.SimpleOperator) &&
+                        ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.OperatorRecorder) &&
+                        ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.Admin))) {
                         Response.Write("ERROR"); break;
                     }
                     String[] sArgs = sCurrMessages[i].Substring(13).Split(Definitions.m_MessageFieldSeparator, StringSplitOptions.RemoveEmptyEntries);
@@ -934,8 +934,8 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                     Application["LastExternalUserUpdate"] = System.DateTime.Now.ToString();
                 }
                 else if (sCurrMessages[i].IndexOf("StartHLS") == 0) {
-                    if ((Session["Username"] == null) || ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntOwner &&
-                        (Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntCameraFeed)) {
+                    if ((Session["Username"] == null) || ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.SimpleOperator &&
+                        (Definitions.UserType)Session["Usertype"] != Definitions.UserType.OperatorRecorder)) {
                         Response.Write("ERROR:Redirect"); break;
                     }
                     String[] sArgs = sCurrMessages[i].Substring(8).Split(Definitions.m_MessageFieldSeparator, StringSplitOptions.RemoveEmptyEntries);
@@ -988,11 +988,11 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                         return;
                     }
                     SessionUtils.UpdateOperatorTree(Application, sRequestingOperator);
-                    SessionUtils.UpdateFeedsMapOnCameraChange(Application, Session["Username"].ToString(), Definitions.VisibilityLevels.vlPublic);
+                    SessionUtils.UpdateFeedsMapOnCameraChange(Application, Session["Username"].ToString(), Definitions.VisibilityLevels.Public);
                 }
                 else if (sCurrMessages[i].IndexOf("StopHLS") == 0) {
-                    if ((Session["Username"] == null) || ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntOwner &&
-                        (Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntCameraFeed)) {
+                    if ((Session["Username"] == null) || ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.SimpleOperator &&
+                        (Definitions.UserType)Session["Usertype"] != Definitions.UserType.OperatorRecorder)) {
                         Response.Write("ERROR:Redirect"); break;
                     }
                     String[] sArgs = sCurrMessages[i].Substring(7).Split(Definitions.m_MessageFieldSeparator, StringSplitOptions.RemoveEmptyEntries);
@@ -1017,16 +1017,16 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                             HLSMap.Remove(sAlias);
                     }
                     SessionUtils.UpdateOperatorTree(Application, sRequestingOperator);
-                    SessionUtils.UpdateFeedsMapOnCameraChange(Application, Session["Username"].ToString(), Definitions.VisibilityLevels.vlPublic);
+                    SessionUtils.UpdateFeedsMapOnCameraChange(Application, Session["Username"].ToString(), Definitions.VisibilityLevels.Public);
                 }
                 else if (sCurrMessages[i].IndexOf("ConnectUserCam") == 0) {
-                    if ((Session["Username"] == null) || ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntCamera1) &&
-                        ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.ntCamera2)){
+                    if ((Session["Username"] == null) || ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.RegisteredCamera) &&
+                        ((Definitions.UserType)Session["Usertype"] != Definitions.UserType.RegisteredViewerAndCamera)){
                         Response.Write("ERROR"); break;
                     }
-                    Definitions.VisibilityLevels egVisLevel = Definitions.VisibilityLevels.vlPrivate;
+                    Definitions.VisibilityLevels egVisLevel = Definitions.VisibilityLevels.OperatorOwnerOnly;
                     if (Session["Userowner"].ToString() == "admin")
-                        egVisLevel = Definitions.VisibilityLevels.vlGlobalRegistered;
+                        egVisLevel = Definitions.VisibilityLevels.OperatorsAndRegisteredViewers;
                     try {
                         if (DBAccess.GetTotalCameras(Application) >= 5) {
                             Response.Write("OnConnectUserCam" + mlLang.GetString("IDS_LIMITREACHED", Session["Language"].ToString(), "Free version allows up to 5 cameras in the system") + Definitions.m_MessagesSeparator[0]);
@@ -1044,7 +1044,7 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                                 if (bCreateDynGroup) {
                                     String sNumber = ""; String sName = "";
                                     SessionUtils.EnsureVirtualFolder(Application, "***", ref sNumber, ref sName);
-                                    DBAccess.AddNewGroup(Application, Session["Userowner"].ToString(), "***", "none", egVisLevel, sName, sNumber, Definitions.PlayerType.ptUnrealVideo);
+                                    DBAccess.AddNewGroup(Application, Session["Userowner"].ToString(), "***", "none", egVisLevel, sName, sNumber, Definitions.PlayerType.UMPUnicastTCP);
                                 }
 
                                 String sCamAlias = "uVMS_" + System.Guid.NewGuid().ToString().Remove(8, 16);
@@ -1052,7 +1052,7 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                                     (AutoServerConfigLib.Manager)Application["AutoServerConfigCOMObject"];
                                 m_AutoServerManager.AddDynamicLiveBroadcast(sCamAlias, Session["Username"].ToString(), true, true, true, -1, 4, 0, Session["Username"].ToString(), true, "", "", "");
                                 DBAccess.AddNewCamera(Application, Session["Userowner"].ToString(), "***", sCamAlias,
-                                    Session["Username"].ToString(), egVisLevel, "DYNAMIC\ncam\nPWD=" + Session["Username"].ToString() + "\ncam\nREALTIME=1", "none", Definitions.PlayerType.ptUnrealVideo);
+                                    Session["Username"].ToString(), egVisLevel, "DYNAMIC\ncam\nPWD=" + Session["Username"].ToString() + "\ncam\nREALTIME=1", "none", Definitions.PlayerType.UMPUnicastTCP);
 
                                 Session["ExternalCamAlias"] = sCamAlias;
                                 Session["SelfCameraFeed"] = "";

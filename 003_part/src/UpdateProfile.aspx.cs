@@ -28,7 +28,7 @@ public partial class UpdateProfile : System.Web.UI.Page
                 m_sSuccess = "ERROR";
                 return;
             }
-            if (m_UserInfo.usertype != Definitions.UserType.UTYPE_USER && m_UserInfo.usertype != Definitions.UserType.UTYPE_OPERATOR)
+            if (m_UserInfo.usertype != Definitions.UserType.SimpleOperator && m_UserInfo.usertype != Definitions.UserType.OperatorRecorder)
             {
                 LabelURL.Visible = false;
                 TextBoxURL.Visible = false;

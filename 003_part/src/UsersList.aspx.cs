@@ -50,7 +50,7 @@ public partial class UsersList : System.Web.UI.Page
         }
         // Unlike the operator page, Admin sessions are allowed here as well as Operator and
         // Recorder. The username check must come first so the cast only runs on a live login.
-        if (Session["Username"] == null || (((Definitions.UserType)(Session["Usertype"]) != Definitions.UserType.Operator) && ((Definitions.UserType)(Session["Usertype"]) != Definitions.UserType.Recorder) && ((Definitions.UserType)(Session["Usertype"]) != Definitions.UserType.Admin)))
+        if (Session["Username"] == null || (((Definitions.UserType)(Session["Usertype"]) != Definitions.UserType.SimpleOperator) && ((Definitions.UserType)(Session["Usertype"]) != Definitions.UserType.OperatorRecorder) && ((Definitions.UserType)(Session["Usertype"]) != Definitions.UserType.Admin)))
         {
             // With true the response stops here, so a rejected request never reaches localization.
             Response.Redirect("Default.aspx", true);

@@ -9,7 +9,7 @@ using System.Web.UI.WebControls.WebParts;
 
 using System.IO;
 
-using Definitions;
+using static Definitions;
 
 
 public partial class ViewFlash : System.Web.UI.Page

@@ -47,8 +47,8 @@ public partial class ViewGroupFlash : System.Web.UI.Page
     {
         try
         {
-            if (Session["Username"] == null || (((Definitions.UserType)Session["Usertype"]) != Definitions.UserType.UTYPE_OPERATOR &&
-                ((Definitions.UserType)Session["Usertype"]) != Definitions.UserType.UTYPE_OPERATOR))
+            if (Session["Username"] == null || (((Definitions.UserType)Session["Usertype"]) != Definitions.UserType.SimpleOperator &&
+                ((Definitions.UserType)Session["Usertype"]) != Definitions.UserType.OperatorRecorder))
             {
                 Response.Redirect("Default.aspx", true);
             }
@@ -70,7 +70,7 @@ public partial class ViewGroupFlash : System.Web.UI.Page
             {
                 Response.Redirect("Default.aspx", true);
             }
-            List<Definitions.CameraBaseData> infos = DBAccess.GetGroupCameras(Application, m_sOperator, m_sGroup, Definitions.VisibilityLevels.VIS_USER);
+            List<Definitions.CameraBaseData> infos = DBAccess.GetGroupCameras(Application, m_sOperator, m_sGroup, Definitions.VisibilityLevels.InheritFromGroup);
             if (infos.Count < 5)
             {
                 m_Enabled[3] = m_Enabled[2] = false;

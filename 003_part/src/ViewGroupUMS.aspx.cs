@@ -46,8 +46,8 @@ public partial class ViewGroupUMS : System.Web.UI.Page
     {
         try
         {
-            if (Session["Username"] == null || (((Definitions.UserType)Session["Usertype"]) != Definitions.UserType.UTYPE_OPERATOR &&
-                ((Definitions.UserType)Session["Usertype"]) != Definitions.UserType.UTYPE_OPERATOR))
+            if (Session["Username"] == null || (((Definitions.UserType)Session["Usertype"]) != Definitions.UserType.SimpleOperator &&
+                ((Definitions.UserType)Session["Usertype"]) != Definitions.UserType.OperatorRecorder))
             {
                 Response.Redirect("Default.aspx", true);
             }
@@ -66,7 +66,7 @@ public partial class ViewGroupUMS : System.Web.UI.Page
             {
                 Response.Redirect("Default.aspx", true);
             }
-            List<Definitions.CameraBaseData> infos = DBAccess.GetGroupCameras(Application, m_sOperator, m_sGroup, Definitions.VisibilityLevels.VIS_USER);
+            List<Definitions.CameraBaseData> infos = DBAccess.GetGroupCameras(Application, m_sOperator, m_sGroup, Definitions.VisibilityLevels.InheritFromGroup);
             if (infos.Count < 5)
             {
                 m_Enabled[3] = m_Enabled[2] = false;
