@@ -1,0 +1,20 @@
+<%@ Page Language="C#" Inherits="Archive" %>
+<!DOCTYPE html>
+<html>
+<head><title><%= m_sTitle %></title>
+<script type="text/javascript">function OnLanguageChange() { document.forms[0].submit(); return true; }</script>
+</head>
+<body>
+<form id="form1" runat="server">
+<h1><%= m_sTitle %></h1>
+<p id="org"><%= m_sOrgName %></p>
+<p><%= m_sLanguageText %>: <asp:DropDownList ID="DropDownListlanguage" runat="server" /></p>
+<p id="user"><%= m_sUsername %></p>
+<asp:Button ID="ButtonLog" runat="server" OnClick="ButtonLog_Click" />
+<p><asp:Label ID="LabelError" runat="server" /></p>
+<h2><%= m_sMainLabel %></h2>
+<p><%= m_sSearchTitle %></p>
+<asp:HiddenField ID="SID" runat="server" />
+</form>
+</body>
+</html>
