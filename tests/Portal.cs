@@ -48,6 +48,26 @@ namespace Tests
             throw new Exception("The portal did not start");
         }
 
+        /// <summary>What the media and archival server stand-ins hold now.</summary>
+        public string MediaServer()
+        {
+            string sPath = Path.Combine(Run, "media-server-state.txt");
+            return File.Exists(sPath) ? File.ReadAllText(sPath) : "";
+        }
+
+        /// <summary>Runs SQL on the SQL Server stand-in, as the site does.</summary>
+        public object Sql(string sql, params object[] values)
+        {
+            using (System.Data.SqlClient.SqlConnection con = new System.Data.SqlClient.SqlConnection("server=127.0.0.1,14331;database=uVMS;User ID=uvms;Password=uvms"))
+            {
+                con.Open();
+                System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand(sql, con);
+                for (int i = 0; i < values.Length; i++)
+                    cmd.Parameters.AddWithValue("@p" + i, values[i]);
+                return cmd.ExecuteScalar();
+            }
+        }
+
         public string ArchiveRoot { get { return Path.Combine(Run, "archival", "ArchivalRoot"); } }
 
         /// <summary>Says which encoders the media server stand-in sees connected.</summary>

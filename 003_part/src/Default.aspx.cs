@@ -212,6 +212,7 @@ public partial class _Default : System.Web.UI.Page
                             }
                             break;
                         }
+                    case Definitions.UserType.RegisteredViewer:
                     case Definitions.UserType.RegisteredViewerAndCamera:
                     case Definitions.UserType.RegisteredCamera:
                         {

@@ -82,6 +82,7 @@ namespace AutoServerConfigLib
                     throw new COMException("Virtual folder exists: " + sName);
                 VirtualFolders[sName] = new VirtualFolder { Path = sPath, Authentication = nAuth, Description = sDescription };
             }
+            StandInState.Write();
         }
 
         public void RemoveVirtualFolder(string sName)
@@ -91,6 +92,7 @@ namespace AutoServerConfigLib
                 if (!VirtualFolders.Remove(sName))
                     throw new COMException("Virtual folder not found: " + sName);
             }
+            StandInState.Write();
         }
 
         private void Add(string sAlias, string sKind, string sSource, int nAuth, string sDescription)
@@ -101,6 +103,7 @@ namespace AutoServerConfigLib
                     throw new COMException("Broadcast exists: " + sAlias);
                 Broadcasts[sAlias] = new Broadcast { Kind = sKind, Source = sSource, Authentication = nAuth, Description = sDescription };
             }
+            StandInState.Write();
         }
 
         public void AddStaticLiveBroadcast(string sAlias, string sIP, int nID, bool b1, bool b2, bool b3, int n1, int nAuth, int n2, string sDescription, bool b4, string s1, string s2, string s3)
@@ -140,6 +143,7 @@ namespace AutoServerConfigLib
                 if (!Broadcasts.Remove(sAlias))
                     throw new COMException("Broadcast not found: " + sAlias);
             }
+            StandInState.Write();
         }
 
         private Broadcast Find(string sAlias)
@@ -156,11 +160,13 @@ namespace AutoServerConfigLib
         public void SetResourceAuthentication(string sAlias, int nAuth, int n)
         {
             Find(sAlias).Authentication = nAuth;
+            StandInState.Write();
         }
 
         public void DisconnectResourcePlayers(string sAlias, bool b)
         {
             Find(sAlias).DisconnectedPlayers++;
+            StandInState.Write();
         }
     }
 

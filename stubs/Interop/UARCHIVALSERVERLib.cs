@@ -80,6 +80,7 @@ namespace UARCHIVALSERVERLib
                 if (AutoServerConfigLib.ManagerClass.IsAvailable(sAlias))
                     ArchivalSources.Status[key] = (int)UA_JOB_STATUS_EX.UA_JS_RECORDING;
             }
+            StandInState.Write();
         }
 
         public void ManualStop(string sServer, string sAlias)
@@ -91,6 +92,7 @@ namespace UARCHIVALSERVERLib
                     throw new COMException("Source not found: " + sAlias);
                 ArchivalSources.Status[key] = (int)UA_JOB_STATUS_EX.UA_JS_REGISTERED;
             }
+            StandInState.Write();
         }
     }
 }

@@ -82,6 +82,7 @@ namespace UArchivalAdminLib
                 }
                 m_Pending.Clear();
             }
+            StandInState.Write();
         }
     }
 }

@@ -30,6 +30,7 @@ namespace UMEDIASERVERLib
         {
             lock (Sessions)
                 Sessions[sSessionID] = sUser;
+            StandInState.Write();
         }
 
         public void RemoveSession(string sSessionID)
@@ -39,6 +40,7 @@ namespace UMEDIASERVERLib
                 if (!Sessions.Remove(sSessionID))
                     throw new COMException("Session not found");
             }
+            StandInState.Write();
         }
     }
 
@@ -67,6 +69,7 @@ namespace UMEDIASERVERLib
             File.WriteAllText(Path.Combine(sFolder, sAlias + ".m3u8"), "#EXTM3U\n#EXT-X-TARGETDURATION:" + nSegmentSeconds + "\n");
             lock (InProgress)
                 InProgress[sAlias] = sFolder;
+            StandInState.Write();
         }
 
         public void StopHLS(string sAlias)
@@ -76,6 +79,7 @@ namespace UMEDIASERVERLib
                 if (!InProgress.Remove(sAlias))
                     throw new COMException("HLS not in progress: " + sAlias);
             }
+            StandInState.Write();
         }
 
         public void IsHLSInProgress(string sAlias)
