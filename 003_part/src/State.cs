@@ -555,7 +555,7 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                                         if ((egVisNew == Definitions.VisibilityLevels.Public && egVisOld != Definitions.VisibilityLevels.Public) ||
                                             (egVisNew != Definitions.VisibilityLevels.Public && egVisOld == Definitions.VisibilityLevels.Public)) {
                                             try{
-                                                int nSlashPos = sFilePath.LastIndexOf("\\");
+                                                int nSlashPos = sFilePath.LastIndexOfAny(new char[] { '\\', '/' });
                                                 String sNewFileName = sFilePath.Substring(nSlashPos + 1);
                                                 String sNewFolder = sFilePath.Substring(0, nSlashPos);
                                                 if (egVisOld == Definitions.VisibilityLevels.Public)
