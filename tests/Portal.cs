@@ -17,7 +17,7 @@ namespace Tests
         public const int HttpPort = 18080;
         public static readonly string Root = FindRoot();
         public readonly string Run = Path.Combine(Path.GetTempPath(), "uvms-tests-" + Guid.NewGuid().ToString("N"));
-        readonly Process m_Start;
+        Process m_Start;
 
         static string FindRoot()
         {
@@ -28,6 +28,11 @@ namespace Tests
         }
 
         public Portal()
+        {
+            Launch();
+        }
+
+        void Launch()
         {
             ProcessStartInfo psi = new ProcessStartInfo(Path.Combine(Root, "start")) { WorkingDirectory = Root, UseShellExecute = false };
             psi.EnvironmentVariables["UVMS_HTTP_PORT"] = HttpPort.ToString();
@@ -77,6 +82,13 @@ namespace Tests
             foreach (string alias in aliases)
                 sb.Append("<Connection InitiatedBy=\"Live Server\" Activity=\"Streaming\" BroadcastAlias=\"" + alias.ToLower() + "\" IPAddress=\"127.0.0.1\"/>");
             File.WriteAllText(Path.Combine(Run, "live-connections.xml"), sb.Append("</Connections>").ToString());
+        }
+
+        /// <summary>Stops the portal and starts it again over the same data, as a server restart does.</summary>
+        public void Restart()
+        {
+            Dispose();
+            Launch();
         }
 
         public void Dispose()

@@ -179,5 +179,38 @@ namespace Tests
                 Cameras.DeleteGroup(op, user, "Hls", 2);
             }
         }
+
+        [Fact]
+        public void SiteStartQueuesTheCamerasInsideAScheduledInterval()
+        {
+            string user = Accounts.Operator(true);
+            Client op = Accounts.LoggedIn(user);
+            Cameras.NewGroup(op, user, "Boot", 2, 2);
+            try
+            {
+                string inside = Cameras.New(op, user, "Boot", "In", Cameras.Static, 0, 2, 2);
+                string outside = Cameras.New(op, user, "Boot", "Out", Cameras.Static, 0, 2, 2);
+                DateTime now = DateTime.Now;
+                // Two intervals, now inside the first.
+                string intervals = now.AddMinutes(-1).ToString("HH:mm") + "---" + now.AddMinutes(30).ToString("HH:mm") + "\nsched\n" +
+                    now.AddMinutes(40).ToString("HH:mm") + "---" + now.AddMinutes(50).ToString("HH:mm");
+                op.State("UpdateCamera", "settings_schedule", user, "Boot", inside, "In", Cameras.Static, "0", "2", "2", "none", "2", intervals);
+                op.State("UpdateCamera", "settings_schedule", user, "Boot", outside, "Out", Cameras.Static, "0", "2", "2", "none", "2",
+                    now.AddMinutes(40).ToString("HH:mm") + "---" + now.AddMinutes(50).ToString("HH:mm"));
+
+                // The archival server stand-in starts empty with the site; what the start queues
+                // is registered with it again.
+                m_Portal.Restart();
+                WaitFor(() => Source(inside), s => s != "");
+                Assert.NotEqual("", Source(inside));
+                Assert.Equal("", Source(outside));
+            }
+            finally
+            {
+                m_Portal.Sql("DELETE FROM Schedule WHERE Alias IN (SELECT CameraAlias FROM Cameras WHERE Owner = @p0)", user);
+                m_Portal.Sql("DELETE FROM Cameras WHERE Owner = @p0", user);
+                m_Portal.Sql("DELETE FROM Groups WHERE Owner = @p0", user);
+            }
+        }
     }
 }

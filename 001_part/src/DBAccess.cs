@@ -2988,7 +2988,7 @@ public class DBAccess
                 //current time in interval
                 {
                     DateTime dtNow = new DateTime(2000, 1, 1, DateTime.Now.Hour, DateTime.Now.Minute, 0);
-                    bNowInInterval = ((dtNow >= recordStartMap[sKey]) && (dtNow <= recordStopMap[sKey]));
+                    bNowInInterval = bNowInInterval || ((dtNow >= recordStartMap[sKey]) && (dtNow <= recordStopMap[sKey]));
                 }
             }
         }
