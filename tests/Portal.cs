@@ -63,7 +63,7 @@ namespace Tests
         /// <summary>Runs SQL on the SQL Server stand-in, as the site does.</summary>
         public object Sql(string sql, params object[] values)
         {
-            using (System.Data.SqlClient.SqlConnection con = new System.Data.SqlClient.SqlConnection("server=127.0.0.1,14331;database=uVMS;User ID=uvms;Password=uvms"))
+            using (System.Data.SqlClient.SqlConnection con = new System.Data.SqlClient.SqlConnection("server=127.0.0.1,14331;database=uVMS;User ID=uvms;Password=uvms;Pooling=false"))
             {
                 con.Open();
                 System.Data.SqlClient.SqlCommand cmd = new System.Data.SqlClient.SqlCommand(sql, con);
