@@ -24,17 +24,6 @@ namespace Tests
 
         static string Feeds(Client c) { return c.State("GetPublicFeeds", "\nline\n"); }
 
-        /// <summary>Polls until the answer satisfies the check (the background poll runs every 5 s).</summary>
-        static string WaitFor(Func<string> poll, Func<string, bool> check)
-        {
-            string answer = poll();
-            for (int i = 0; i < 60 && !check(answer); i++)
-            {
-                Thread.Sleep(500);
-                answer = poll();
-            }
-            return answer;
-        }
 
         [Fact]
         public void EachViewerSeesTheCamerasItsVisibilityAllows()
@@ -88,11 +77,11 @@ namespace Tests
                 string stamp = first.Substring("PublicFeedsList".Length, first.IndexOf("\nline\n") - "PublicFeedsList".Length);
 
                 m_Portal.SetLiveConnections(dynamic, rtmp);
-                string answer = WaitFor(() => visitor.State("GetPublicFeeds", "\nline\n" + stamp), a => a != "");
+                string answer = Poll.Until(() => visitor.State("GetPublicFeeds", "\nline\n" + stamp), a => a != "");
                 Assert.Equal(new[] { "Dyn", "Fixed", "Rtmp" }, Names(answer).ToArray().OrderBy());
 
                 m_Portal.SetLiveConnections(rtmp);
-                answer = WaitFor(() => Feeds(visitor), a => !Names(a).Contains("Dyn"));
+                answer = Poll.Until(() => Feeds(visitor), a => !Names(a).Contains("Dyn"));
                 Assert.Equal(new[] { "Fixed", "Rtmp" }, Names(answer).ToArray().OrderBy());
             }
             finally
@@ -126,7 +115,7 @@ namespace Tests
             try
             {
                 m_Portal.SetLiveConnections(alias);
-                string feeds = WaitFor(() => Feeds(camera), a => a.Contains("\nline\n" + owner + "\nfield\n***\nfield\n" + user + "\nfield\n"));
+                string feeds = Poll.Until(() => Feeds(camera), a => a.Contains("\nline\n" + owner + "\nfield\n***\nfield\n" + user + "\nfield\n"));
                 Assert.StartsWith("PublicFeedsList", feeds);
                 Assert.Equal(user, Names(feeds)[0]);
             }

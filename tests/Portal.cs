@@ -99,6 +99,22 @@ namespace Tests
         }
     }
 
+    public static class Poll
+    {
+        /// <summary>Polls until the answer satisfies the check (the site's background threads run
+        /// every 5 s), and returns the last answer.</summary>
+        public static string Until(Func<string> poll, Func<string, bool> check, int seconds = 30)
+        {
+            string answer = poll();
+            for (int i = 0; i < seconds * 2 && !check(answer); i++)
+            {
+                Thread.Sleep(500);
+                answer = poll();
+            }
+            return answer;
+        }
+    }
+
     [CollectionDefinition("Portal")]
     public class PortalCollection : ICollectionFixture<Portal> { }
 

@@ -16,16 +16,6 @@ namespace Tests
         readonly Portal m_Portal;
         public RecordingTests(Portal portal) { m_Portal = portal; }
 
-        static string WaitFor(Func<string> poll, Func<string, bool> check, int seconds = 30)
-        {
-            string answer = poll();
-            for (int i = 0; i < seconds * 2 && !check(answer); i++)
-            {
-                Thread.Sleep(500);
-                answer = poll();
-            }
-            return answer;
-        }
 
         string Source(string alias)
         {
@@ -68,12 +58,12 @@ namespace Tests
                 Assert.Equal("0", IsRecording(op, alias));
 
                 RecordedFile("p", alias, "part1.mp4");
-                Assert.Equal("1", WaitFor(() => IsRecording(op, alias), s => s == "1"));
+                Assert.Equal("1", Poll.Until(() => IsRecording(op, alias), s => s == "1"));
 
                 Assert.Equal("", op.State("StopRecording", alias, user));
                 Assert.Equal("1", Source(alias));
                 Assert.Equal(0, (int)m_Portal.Sql("SELECT Count(*) from Schedule WHERE Alias = @p0", alias));
-                WaitFor(() => m_Portal.Sql("SELECT Count(*) from Recordings WHERE RecordingName = @p0", "Manual" + user).ToString(), s => s == "1");
+                Poll.Until(() => m_Portal.Sql("SELECT Count(*) from Recordings WHERE RecordingName = @p0", "Manual" + user).ToString(), s => s == "1");
                 Assert.Equal(1, (int)m_Portal.Sql("SELECT Count(*) from Recordings WHERE RecordingName = @p0 AND CameraOwner = @p1 AND Operator = @p1 AND CameraName = N'Cam' AND GroupName = N'Rec' AND VisibilityLevel = 2 AND PlayerType = 2 AND Metadata1 = N'm1' AND Metadata5 = N'm5' AND FileName LIKE N'%part1.mp4'", "Manual" + user, user));
             }
             finally
@@ -128,15 +118,15 @@ namespace Tests
                 Assert.Equal("", op.State("UpdateCamera", "settings_schedule", user, "Sch", alias, "Cam", Cameras.Static, "0", "2", "2", "none", "2", around));
                 Assert.Equal(2, (int)m_Portal.Sql("SELECT Count(*) from Schedule WHERE Alias = @p0 AND OneTime = 0", alias));
                 Assert.Contains("\nsubfield\n" + around + "\nsched\n\nsubfield\n", op.State("GetOperatorTree", "\nline\n"));
-                Assert.Equal("4", WaitFor(() => Source(alias), s => s == "4"));
+                Assert.Equal("4", Poll.Until(() => Source(alias), s => s == "4"));
 
                 // An interval about to come: the queued stop, then the start and stop at its minutes.
                 DateTime next = DateTime.Now.AddMinutes(1);
                 string coming = next.ToString("HH:mm") + "---" + next.AddMinutes(1).ToString("HH:mm");
                 Assert.Equal("", op.State("UpdateCamera", "settings_schedule", user, "Sch", alias, "Cam", Cameras.Static, "0", "2", "2", "none", "2", coming));
-                Assert.Equal("1", WaitFor(() => Source(alias), s => s == "1"));
-                Assert.Equal("4", WaitFor(() => Source(alias), s => s == "4", 80));
-                Assert.Equal("1", WaitFor(() => Source(alias), s => s == "1", 80));
+                Assert.Equal("1", Poll.Until(() => Source(alias), s => s == "1"));
+                Assert.Equal("4", Poll.Until(() => Source(alias), s => s == "4", 80));
+                Assert.Equal("1", Poll.Until(() => Source(alias), s => s == "1", 80));
             }
             finally
             {
@@ -169,7 +159,7 @@ namespace Tests
                 m_Portal.SetLiveConnections(dynamic);
                 Assert.Equal("", op.State("StartHLS", dynamic, user));
                 m_Portal.SetLiveConnections();
-                string tree = WaitFor(() => op.State("GetOperatorTree", "\nline\n"), t => t.Contains(dynamic + "\nsubfield\n0\nsubfield\n0\nsubfield\n\nsubfield\n0\nsubfield\nnone\nsubfield\n3\nsubfield\n"));
+                string tree = Poll.Until(() => op.State("GetOperatorTree", "\nline\n"), t => t.Contains(dynamic + "\nsubfield\n0\nsubfield\n0\nsubfield\n\nsubfield\n0\nsubfield\nnone\nsubfield\n3\nsubfield\n"));
                 Assert.Contains("HLS will automatically continue when the camera is connected", tree);
                 op.State("StopHLS", dynamic, user);
             }
@@ -201,7 +191,7 @@ namespace Tests
                 // The archival server stand-in starts empty with the site; what the start queues
                 // is registered with it again.
                 m_Portal.Restart();
-                WaitFor(() => Source(inside), s => s != "");
+                Poll.Until(() => Source(inside), s => s != "");
                 Assert.NotEqual("", Source(inside));
                 Assert.Equal("", Source(outside));
             }
