@@ -76,10 +76,8 @@ namespace Tests
             {
                 string alias = Cameras.New(op, owner, "Arc", "Cam", Cameras.Static, 0, 2, 2);
                 op.State("StartRecording", alias, owner, "Arc", "Cam", "Clip", "2", " ", " ", " ", " ", " ", "2");
-                DateTime now = DateTime.Now;
-                string day = Path.Combine("127.0.0.1", alias, now.Year.ToString(), now.Month.ToString("d2"), now.Day.ToString("d2"));
-                Directory.CreateDirectory(Path.Combine(m_Portal.ArchiveRoot, "p", day));
-                File.WriteAllText(Path.Combine(m_Portal.ArchiveRoot, "p", day, "clip.mp4"), "the clip");
+                string inPublic = m_Portal.RecordedFile("p", alias, "clip.mp4", "the clip");
+                string inSecured = m_Portal.RecordingPath("s", alias, "clip.mp4");
                 op.State("StopRecording", alias, owner);
                 string id = "";
                 for (int i = 0; i < 60 && id == ""; i++, Thread.Sleep(500))
@@ -87,8 +85,8 @@ namespace Tests
 
                 // Public (2) to registered viewers (4): the file moves to the secured folder.
                 op.State("UpdateRecordings4,1 " + id + "_2,2");
-                Assert.False(File.Exists(Path.Combine(m_Portal.ArchiveRoot, "p", day, "clip.mp4")));
-                Assert.True(File.Exists(Path.Combine(m_Portal.ArchiveRoot, "s", day, "clip.mp4")));
+                Assert.False(File.Exists(inPublic));
+                Assert.True(File.Exists(inSecured));
                 Assert.Equal(1, (int)m_Portal.Sql("SELECT Count(*) from Recordings WHERE RecordingID = @p0 AND VisibilityLevel = 4 AND PlayerType = 1 AND FileName LIKE N'%s\\127.0.0.1\\%'", Convert.ToInt32(id)));
 
                 Client other = Accounts.LoggedIn(Accounts.Operator(true));
@@ -96,9 +94,9 @@ namespace Tests
                 Assert.Equal("the clip", op.Get("State.aspx?FileID=" + id + "&Name=Clip"));
 
                 other.State("DeleteRecordings" + id);
-                Assert.True(File.Exists(Path.Combine(m_Portal.ArchiveRoot, "s", day, "clip.mp4")));
+                Assert.True(File.Exists(inSecured));
                 op.State("DeleteRecordings" + id);
-                Assert.False(File.Exists(Path.Combine(m_Portal.ArchiveRoot, "s", day, "clip.mp4")));
+                Assert.False(File.Exists(inSecured));
                 Assert.Equal(0, (int)m_Portal.Sql("SELECT Count(*) from Recordings WHERE RecordingID = @p0", Convert.ToInt32(id)));
             }
             finally

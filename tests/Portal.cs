@@ -75,6 +75,22 @@ namespace Tests
 
         public string ArchiveRoot { get { return Path.Combine(Run, "archival", "ArchivalRoot"); } }
 
+        /// <summary>Where the archival server writes a recording of the alias today, under \p or \s.</summary>
+        public string RecordingPath(string folder, string alias, string name)
+        {
+            DateTime now = DateTime.Now;
+            return Path.Combine(ArchiveRoot, folder, "127.0.0.1", alias, now.Year.ToString(), now.Month.ToString("d2"), now.Day.ToString("d2"), name);
+        }
+
+        /// <summary>Puts a file where the archival server would write it.</summary>
+        public string RecordedFile(string folder, string alias, string name, string content)
+        {
+            string path = RecordingPath(folder, alias, name);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllText(path, content);
+            return path;
+        }
+
         /// <summary>Says which encoders the media server stand-in sees connected.</summary>
         public void SetLiveConnections(params string[] aliases)
         {

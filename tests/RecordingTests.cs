@@ -22,16 +22,6 @@ namespace Tests
             return Regex.Match(m_Portal.MediaServer(), "source 127.0.0.1/" + alias + " status=(\\d+)").Groups[1].Value;
         }
 
-        /// <summary>Puts a file where the archival server writes a recording of the alias today.</summary>
-        string RecordedFile(string folder, string alias, string name)
-        {
-            DateTime now = DateTime.Now;
-            string dir = Path.Combine(m_Portal.ArchiveRoot, folder, "127.0.0.1", alias, now.Year.ToString(), now.Month.ToString("d2"), now.Day.ToString("d2"));
-            Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, name), "video of " + alias);
-            return Path.Combine(dir, name);
-        }
-
         static string Start(Client op, string alias, string owner, string group, string camera, string recording, int vis)
         {
             return op.State("StartRecording", alias, owner, group, camera, recording, vis.ToString(), "m1", "m2", "m3", "m4", "m5", "2");
@@ -57,7 +47,7 @@ namespace Tests
                 Assert.Equal(1, (int)m_Portal.Sql("SELECT Count(*) from Schedule WHERE Alias = @p0 AND Action = 2 AND OneTime = 1 AND Time = @p1", alias, new DateTime(2000, 1, 1, DateTime.Now.Hour, DateTime.Now.Minute, 0).AddMinutes(60).AddDays(0)));
                 Assert.Equal("0", IsRecording(op, alias));
 
-                RecordedFile("p", alias, "part1.mp4");
+                m_Portal.RecordedFile("p", alias, "part1.mp4", "video");
                 Assert.Equal("1", Poll.Until(() => IsRecording(op, alias), s => s == "1"));
 
                 Assert.Equal("", op.State("StopRecording", alias, user));
