@@ -111,11 +111,13 @@ namespace Tests
                 Assert.Equal("4", Poll.Until(() => Source(alias), s => s == "4"));
 
                 // An interval about to come: the queued stop, then the start and stop at its minutes.
-                DateTime next = DateTime.Now.AddMinutes(1);
+                // Late in a minute the next one may begin before the schedule is stored, and a
+                // minute's items are read once, as it begins: then the one after is taken.
+                DateTime next = DateTime.Now.AddMinutes(DateTime.Now.Second > 45 ? 2 : 1);
                 string coming = next.ToString("HH:mm") + "---" + next.AddMinutes(1).ToString("HH:mm");
                 Assert.Equal("", op.State("UpdateCamera", "settings_schedule", user, "Sch", alias, "Cam", Cameras.Static, "0", "2", "2", "none", "2", coming));
                 Assert.Equal("1", Poll.Until(() => Source(alias), s => s == "1"));
-                Assert.Equal("4", Poll.Until(() => Source(alias), s => s == "4", 80));
+                Assert.Equal("4", Poll.Until(() => Source(alias), s => s == "4", 140));
                 Assert.Equal("1", Poll.Until(() => Source(alias), s => s == "1", 80));
             }
             finally
