@@ -118,6 +118,8 @@ namespace Tests
             c.Post("Default.aspx", new Dictionary<string, string> { { "DropDownListlanguage", "Español" } });
             Assert.Contains("<h1>Bienvenido al portal uVMS</h1>", c.Html);
             Assert.Equal("Usuario", c.Text("LabelUsername"));
+            // The texts are sent as UTF-8 and the answer says so.
+            Assert.Equal("text/html; charset=utf-8", c.ContentType);
         }
 
         [Fact]

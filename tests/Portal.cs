@@ -140,6 +140,7 @@ namespace Tests
         readonly HttpClient m_Http;
         public string Html = "";
         public string Url = "";
+        public string ContentType = "";
 
         public Client()
         {
@@ -152,6 +153,7 @@ namespace Tests
         {
             Url = r.RequestMessage.RequestUri.AbsolutePath;
             Html = r.Content.ReadAsStringAsync().Result;
+            ContentType = r.Content.Headers.ContentType?.ToString() ?? "";
             return Html;
         }
 

@@ -1,4 +1,4 @@
-<%@ Page Language="C#" Inherits="Archive" %>
+<%@ Page Language="C#" Inherits="Archive" ContentType="text/html; charset=utf-8" %>
 <!DOCTYPE html>
 <html>
 <head><title><%= m_sTitle %></title>

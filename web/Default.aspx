@@ -1,4 +1,4 @@
-<%@ Page Language="C#" Inherits="_Default" %>
+<%@ Page Language="C#" Inherits="_Default" ContentType="text/html; charset=utf-8" %>
 <!DOCTYPE html>
 <html>
 <head><title><%= m_sTitle %></title>

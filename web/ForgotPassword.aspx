@@ -1,4 +1,4 @@
-<%@ Page Language="C#" Inherits="ForgotPassword" %>
+<%@ Page Language="C#" Inherits="ForgotPassword" ContentType="text/html; charset=utf-8" %>
 <!DOCTYPE html>
 <html>
 <head><title><%= m_sTitle %></title></head>

@@ -1,4 +1,4 @@
-<%@ Page Language="C#" Inherits="Operator" %>
+<%@ Page Language="C#" Inherits="Operator" ContentType="text/html; charset=utf-8" %>
 <!DOCTYPE html>
 <html>
 <head><title><%= m_sTitle %></title>

@@ -1,1 +1,1 @@
-<%@ Page Language="C#" Inherits="State" EnableViewState="false" %>
+<%@ Page Language="C#" Inherits="State" ContentType="text/html; charset=utf-8" EnableViewState="false" %>

@@ -1,4 +1,4 @@
-<%@ Page Language="C#" Inherits="UsersList" %>
+<%@ Page Language="C#" Inherits="UsersList" ContentType="text/html; charset=utf-8" %>
 <!DOCTYPE html>
 <html>
 <head><title><%= m_sTitle %></title>

@@ -1,4 +1,4 @@
-<%@ Page Language="C#" Inherits="ViewFlash" %>
+<%@ Page Language="C#" Inherits="ViewFlash" ContentType="text/html; charset=utf-8" %>
 <!DOCTYPE html>
 <html>
 <head><title>Flash Player</title></head>

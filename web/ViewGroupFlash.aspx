@@ -1,4 +1,4 @@
-<%@ Page Language="C#" Inherits="ViewGroupFlash" %>
+<%@ Page Language="C#" Inherits="ViewGroupFlash" ContentType="text/html; charset=utf-8" %>
 <!DOCTYPE html>
 <html>
 <head><title><%= m_sOperator %> / <%= m_sGroup %></title></head>

@@ -1,4 +1,4 @@
-<%@ Page Language="C#" Inherits="ViewGroupUMS" %>
+<%@ Page Language="C#" Inherits="ViewGroupUMS" ContentType="text/html; charset=utf-8" %>
 <!DOCTYPE html>
 <html>
 <head><title><%= m_sOperator %> / <%= m_sGroup %></title></head>

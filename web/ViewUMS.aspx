@@ -1,4 +1,4 @@
-<%@ Page Language="C#" Inherits="ViewUMS" %>
+<%@ Page Language="C#" Inherits="ViewUMS" ContentType="text/html; charset=utf-8" %>
 <!DOCTYPE html>
 <html>
 <head><title>Unreal Player</title></head>

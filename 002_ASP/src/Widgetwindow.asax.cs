@@ -433,7 +433,7 @@ namespace ASP
                             {
                                 string sFolder = "";
                                 string sPath = "";
-                                // Private cameras record under a "\p" subfolder and all others
+                                // Public cameras record under a "\p" subfolder and all others
                                 // under "\s".
                                 string sImportButtonTooltipShare = vis == Definitions.VisibilityLevels.Public ? "\\p" : "\\s";
 
