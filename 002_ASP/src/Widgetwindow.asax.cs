@@ -108,12 +108,13 @@ namespace ASP
 
                 ManualResetEvent oEvent = new ManualResetEvent(false);
                 Application["StopEvent"] = oEvent;
-                Thread t = new Thread(PeriodicActions);
-                t.Start();
 
                 ArchivalMonitor Monitor = new ArchivalMonitor();
                 Monitor.Init(Application);
                 Application["ArchivalMonitor"] = Monitor;
+
+                Thread t = new Thread(PeriodicActions);
+                t.Start();
 
                 System.Diagnostics.EventLog.WriteEntry("uVMS", "Application Started Successfully");
             }
@@ -140,7 +141,7 @@ namespace ASP
 
         private void DynamicBroadcastsPoll()
         {
-            
+            SqlConnection conn = new SqlConnection();
             try
             {
                 string bcxml = "";
@@ -191,7 +192,6 @@ namespace ASP
 
                 //go over connections and call callback for the very changes
 
-                SqlConnection conn = new SqlConnection();
                 conn.ConnectionString = Application["ConnectionString"].ToString();
                 conn.Open();
 
@@ -220,6 +220,7 @@ namespace ASP
 
             catch (Exception ex)
             {
+                conn.Close();
                 System.Diagnostics.EventLog.WriteEntry("uVMS", "Exception in DynamicBroadcastsPoll: " + ex.Message);
             }
 
@@ -227,13 +228,14 @@ namespace ASP
 
         private void OnDynamicCameraChange(string sAlias, SqlConnection conn, Dictionary<DBAccess.GroupID, DBAccess.GroupAttributes> GroupAttributes)
         {
+            SqlDataReader dr = null;
             try
             {
                 string query = "SELECT * from Cameras WHERE CameraAlias = @CameraAlias";
                 SqlCommand cmd = new SqlCommand(query, conn);
                 cmd.Parameters.AddWithValue("@CameraAlias", sAlias);
 
-                SqlDataReader dr = cmd.ExecuteReader();
+                dr = cmd.ExecuteReader();
 
                 while (dr.Read())
                 {
@@ -272,6 +274,8 @@ namespace ASP
 
             catch (Exception ex)
             {
+                if (dr != null)
+                    dr.Close();
                 System.Diagnostics.EventLog.WriteEntry("uVMS", ex.Message);
             }
 
@@ -326,12 +330,12 @@ namespace ASP
                 UARCHIVALSERVERLib.UArchivalControl ArchivalControl = new UARCHIVALSERVERLib.UArchivalControlClass();
 
                 //read 12 min\hours format setting
-                bool b12 = System.Configuration.ConfigurationManager.AppSettings["12HoursFormat"].ToString() == "1";
+                bool b12 = System.Configuration.ConfigurationManager.AppSettings["12HoursFormat"] == "1";
 
                 int maxRecordings = -1;
                 // -1 means no limit, and anything below -1 is clamped to -1. A missing or invalid
                 // value also leaves it unlimited.
-                try { maxRecordings = Convert.ToInt32(System.Configuration.ConfigurationManager.AppSettings["ConcurrentRecordingsLimit"]); if (maxRecordings < -1) maxRecordings = -1; }
+                try { maxRecordings = Convert.ToInt32(System.Configuration.ConfigurationManager.AppSettings["ConcurrentRecordingsLimit"] ?? "-1"); if (maxRecordings < -1) maxRecordings = -1; }
                 catch{}
 
                 int chunkInSec = 60;
@@ -379,6 +383,7 @@ namespace ASP
                         string sCreator = "";
                         string sBindingInfo = "";
                         string sGroupName = "";
+                        SqlDataReader dr = null;
 
                         try
                         {
@@ -386,7 +391,7 @@ namespace ASP
                             SqlCommand cmd = new SqlCommand(query, conn);
                             cmd.Parameters.AddWithValue("@CameraAlias", item.sAlias);
 
-                            SqlDataReader dr = cmd.ExecuteReader();
+                            dr = cmd.ExecuteReader();
 
                             if (dr.Read())
                             {
@@ -423,6 +428,8 @@ namespace ASP
 
                         catch (Exception exDB)
                         {
+                            if (dr != null)
+                                dr.Close();
                             System.Diagnostics.EventLog.WriteEntry("uVMS", exDB.Message);
                             continue;
                         }
