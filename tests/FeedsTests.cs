@@ -36,13 +36,18 @@ namespace Tests
             Client otherViewer = Accounts.LoggedIn(Accounts.User(otherOp, true, false));
             Client admin = Accounts.LoggedIn("admin", "admin");
             Client adminsViewer = Accounts.LoggedIn(Accounts.User(admin, true, false));
+            op.Get("UpdateProfile.aspx");
+            op.Post("UpdateProfile.aspx", new Dictionary<string, string> { { "TextBoxURL", "example.org/?q=\"a\"&b=1" }, { "What", "RadioButtonProfile" }, { "ButtonUpdate", "Save Changes" } });
             Cameras.NewGroup(op, user, "Vis", 1, 2);
             try
             {
                 // One camera per visibility: 1 owner only, 2 public, 3 operators, 4 registered viewers, 5 both.
                 for (int vis = 1; vis <= 5; vis++)
                     Cameras.New(op, user, "Vis", "V" + vis, Cameras.Static, vis, 1, vis == 4 ? 1 : 2);
-                Assert.Equal(new[] { "V2" }, Names(Feeds(new Client())));
+                string anonymous = Feeds(new Client());
+                Assert.Equal(new[] { "V2" }, Names(anonymous));
+                // The operator's website links its name, as text in the page.
+                Assert.Contains("\nfield\n<a href=\"http://example.org/?q=&quot;a&quot;&amp;b=1\" target=\"oper\">" + user + "</a>\nfield\n", anonymous);
                 Assert.Equal(new[] { "V2" }, Names(Feeds(cameraOnly)));
                 Assert.Equal(new[] { "V2" }, Names(Feeds(otherViewer)));
                 string seen = Feeds(viewer);

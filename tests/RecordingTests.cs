@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Text.RegularExpressions;
 using System.Threading;
@@ -50,7 +51,18 @@ namespace Tests
                 m_Portal.RecordedFile("p", alias, "part1.mp4", "video");
                 Assert.Equal("1", Poll.Until(() => IsRecording(op, alias), s => s == "1"));
 
-                Assert.Equal("", op.State("StopRecording", alias, user));
+                // A recording that cannot be stored stays with the monitor, which stores it later.
+                m_Portal.Sql("ALTER TABLE Recordings RENAME TO RecordingsAway");
+                try
+                {
+                    Assert.Equal("", op.State("StopRecording", alias, user));
+                    string log = Path.Combine(m_Portal.Run, "eventlog", "Application");
+                    Assert.Contains("no such table: Recordings", Poll.Until(() => string.Concat(Directory.GetFiles(log).Select(File.ReadAllText)), s => s.Contains("no such table: Recordings")));
+                }
+                finally
+                {
+                    m_Portal.Sql("ALTER TABLE RecordingsAway RENAME TO Recordings");
+                }
                 Assert.Equal("1", Source(alias));
                 Assert.Equal(0, (int)m_Portal.Sql("SELECT Count(*) from Schedule WHERE Alias = @p0", alias));
                 Poll.Until(() => m_Portal.Sql("SELECT Count(*) from Recordings WHERE RecordingName = @p0", "Manual" + user).ToString(), s => s == "1");

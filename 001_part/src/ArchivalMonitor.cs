@@ -105,9 +105,9 @@ public class ArchivalMonitor
                     catch { }
 
                     // Go over the recorded stream list and get the recorded files
-                    try
+                    foreach (string sAlias in m_RecTasks.Keys)
                     {
-                        foreach (string sAlias in m_RecTasks.Keys)
+                        try
                         {
                             try
                             {
@@ -115,10 +115,9 @@ public class ArchivalMonitor
                             }
                             catch
                             {
-                                // An alias whose status cannot be read is dropped from monitoring
-                                // without registering its files.
-                                listOfRemovedTasks.Add(sAlias);
-                                continue;
+                                // A status that cannot be read counts as ended, so the files
+                                // recorded so far are registered before the alias is dropped.
+                                source_status.Status = 0;
                             }
 
                             bool recordingFinished = false;
@@ -140,17 +139,17 @@ public class ArchivalMonitor
                             TimeSpan ts = DateTime.Now - m_RecTasks[sAlias].startTime;
                             if (ts.TotalMinutes > splitMinutes || recordingFinished)    // More than 1 hour (or whatever user selected)
                             {
-                                List<string> list = GetRecordedFiles(m_RecTasks[sAlias].sArchFolder, sAlias, m_RecTasks[sAlias].startTime);
+                                List<string> list = GetRecordedFiles(m_RecTasks[sAlias].sArchFolder, sAlias, m_RecTasks[sAlias].startTime, dt);
                                 foreach (string sFile in list)
                                     DBAccess.AddRecording(m_Application,
                                         m_RecTasks[sAlias].sRecName, m_RecTasks[sAlias].sOwner, m_RecTasks[sAlias].sOperator, m_RecTasks[sAlias].sGroup,
                                         m_RecTasks[sAlias].sName, m_RecTasks[sAlias].sVirtFolder, sFile, m_RecTasks[sAlias].Vis, m_RecTasks[sAlias].startTime,
                                         m_RecTasks[sAlias].sM1, m_RecTasks[sAlias].sM2, m_RecTasks[sAlias].sM3, m_RecTasks[sAlias].sM4, m_RecTasks[sAlias].sM5,
                                         m_RecTasks[sAlias].PlayerType);
-                                // The window restarts at dt, taken before GetRecordedFiles looked
-                                // up DateTime.Now, so the next pass starts from that earlier time.
-                                // For example, with splitMinutes 60, files created between 10:00
-                                // and 11:01 are registered and the next window begins at 11:01.
+                                // The search ended at dt and the next window begins there, so
+                                // each file is registered once. For example, with splitMinutes 60,
+                                // files created from 10:00 until 11:01 are registered and the next
+                                // window begins at 11:01.
                                 m_RecTasks[sAlias].startTime = dt;
                             }
 
@@ -168,7 +167,7 @@ public class ArchivalMonitor
                                         source_status.Status == (int)Definitions.RecordingStatus.insufficient_space ||
                                         source_status.Status == (int)Definitions.RecordingStatus.partial_file_error))
                                 {
-                                    List<string> list = GetRecordedFiles(m_RecTasks[sAlias].sArchFolder, sAlias, m_RecTasks[sAlias].startTime);
+                                    List<string> list = GetRecordedFiles(m_RecTasks[sAlias].sArchFolder, sAlias, m_RecTasks[sAlias].startTime, dt);
                                     foreach (string sFile in list)
                                         DBAccess.AddRecording(m_Application,
                                             m_RecTasks[sAlias].sRecName, m_RecTasks[sAlias].sOwner, m_RecTasks[sAlias].sOperator, m_RecTasks[sAlias].sGroup,
@@ -194,7 +193,7 @@ public class ArchivalMonitor
                             {
                                 if (!m_RecTasks[sAlias].bFileStarted)
                                 {
-                                    List<string> list = GetRecordedFiles(m_RecTasks[sAlias].sArchFolder, sAlias, m_RecTasks[sAlias].startTime);
+                                    List<string> list = GetRecordedFiles(m_RecTasks[sAlias].sArchFolder, sAlias, m_RecTasks[sAlias].startTime, DateTime.Now);
 
                                     m_RecTasks[sAlias].bFileStarted = list.Count > 0;
                                     if (m_RecTasks[sAlias].bFileStarted)
@@ -203,8 +202,13 @@ public class ArchivalMonitor
                             }
 
                         }
+                        catch
+                        {
+                            // A failed pass, such as a recording that could not be stored, leaves
+                            // the alias and its window as they were, for the next pass to retry.
+                            listOfRemovedTasks.Remove(sAlias);
+                        }
                     }
-                    catch { }
 
                     // Remove finished recording tasks from list
                     foreach (string sAlias in listOfRemovedTasks)
@@ -269,7 +273,7 @@ public class ArchivalMonitor
                 {
                     // The result is cached once a file is found. Until then, every call scans the
                     // archive folder while holding the lock.
-                    List<string> list = GetRecordedFiles(m_RecTasks[sAlias].sArchFolder, sAlias, m_RecTasks[sAlias].startTime);
+                    List<string> list = GetRecordedFiles(m_RecTasks[sAlias].sArchFolder, sAlias, m_RecTasks[sAlias].startTime, DateTime.Now);
                     m_RecTasks[sAlias].bFileStarted = list.Count > 0;
                 }
                 return m_RecTasks[sAlias].bFileStarted;
@@ -281,19 +285,20 @@ public class ArchivalMonitor
         return true;
     }
 
-    private List<string> GetRecordedFiles(string sArchFolder, string sAlias, DateTime startTime)
+    private List<string> GetRecordedFiles(string sArchFolder, string sAlias, DateTime startTime, DateTime endTime)
     {
         List<string> list = new List<string>();
 
+        // The folder of each month from startTime's to endTime's is searched, so a window that
+        // crosses the end of a month finds the files of both months.
+        for (DateTime month = new DateTime(startTime.Year, startTime.Month, 1); month <= endTime; month = month.AddMonths(1))
         try
         {
-            // Only the folder for the year and month of startTime is searched. After startTime
-            // moves to a new month, files still in the old month's folder are no longer found.
-            string sFolder = sArchFolder + "\\127.0.0.1\\" + sAlias + "\\" + startTime.Year.ToString() + "\\" + startTime.Month.ToString("d2");
+            string sFolder = sArchFolder + "\\127.0.0.1\\" + sAlias + "\\" + month.Year.ToString() + "\\" + month.Month.ToString("d2");
 
-            // Any failure, such as a month folder that does not exist yet, produces an empty list
-            // instead of an exception.
-            RecursiveFileSearch(sFolder, list, startTime, DateTime.Now);
+            // Any failure, such as a month folder that does not exist yet, leaves that month out
+            // instead of throwing.
+            RecursiveFileSearch(sFolder, list, startTime, endTime);
         }
         catch { }
 
@@ -314,10 +319,9 @@ public class ArchivalMonitor
             {
                 fi = new FileInfo(sFile);
 
-                // A file is counted when its creation time lies in [StartTime, EndTime], both ends
-                // inclusive. A file created at exactly the previous split time can be listed by
-                // two consecutive passes.
-                if (fi.CreationTime >= StartTime && fi.CreationTime <= EndTime)
+                // A file is counted when its creation time lies in [StartTime, EndTime), so a file
+                // created at exactly a split time belongs to the later window only.
+                if (fi.CreationTime >= StartTime && fi.CreationTime < EndTime)
                     list.Add(sFile);
             }
 

@@ -27,9 +27,9 @@ public class DBAccess
     {
         string sTable = "";
 
+        SqlConnection Con = new SqlConnection();
         try
         {
-            SqlConnection Con = new SqlConnection();
             Con.ConnectionString = Application["ConnectionString"].ToString();
             Con.Open();
             Dictionary<GroupID, GroupAttributes> attrMap = GetGroupsAttributes(Con);
@@ -75,7 +75,7 @@ public class DBAccess
                     sOperURL = sOperURL.Replace("'", ""); ;
                     if ((sOperURL.IndexOf("http://") != 0) && (sOperURL.IndexOf("https://") != 0))
                         sOperURL = "http://" + sOperURL;
-                    sOper = "<a href=\"" + sOperURL + "\" target=\"oper\">" + sOperator + "</a>";
+                    sOper = "<a href=\"" + HttpUtility.HtmlAttributeEncode(sOperURL) + "\" target=\"oper\">" + HttpUtility.HtmlEncode(sOperator) + "</a>";
                 }
 
 
@@ -96,7 +96,7 @@ public class DBAccess
                     sGroupURL = sGroupURL.Replace("'", "");
                     if ((sGroupURL.IndexOf("http://") != 0) && (sGroupURL.IndexOf("https://") != 0))
                         sGroupURL = "http://" + sGroupURL;
-                    sGrp = "<a href=\"" + sGroupURL + "\" target=\"group\">" + sGroup + "</a>";
+                    sGrp = "<a href=\"" + HttpUtility.HtmlAttributeEncode(sGroupURL) + "\" target=\"group\">" + HttpUtility.HtmlEncode(sGroup) + "</a>";
                 }
 
 
@@ -266,6 +266,7 @@ public class DBAccess
         }
         catch (Exception ex)
         {
+            Con.Close();
             System.Diagnostics.EventLog.WriteEntry(@"uVMS", ex.Message);
         }
 
@@ -300,9 +301,9 @@ public class DBAccess
     {
         string sTable = "";
 
+        SqlConnection Con = new SqlConnection();
         try
         {
-            SqlConnection Con = new SqlConnection();
             Con.ConnectionString = Application["ConnectionString"].ToString();
             Con.Open();
             Dictionary<GroupID, GroupAttributes> attrMap = GetGroupsAttributes(Con);
@@ -351,7 +352,7 @@ public class DBAccess
                     sOperURL = sOperURL.Replace("'", ""); ;
                     if ((sOperURL.IndexOf("http://") != 0) && (sOperURL.IndexOf("https://") != 0))
                         sOperURL = "http://" + sOperURL;
-                    sOper = "<a href=\"" + sOperURL + "\" target=\"oper\">" + sOperator + "</a>";
+                    sOper = "<a href=\"" + HttpUtility.HtmlAttributeEncode(sOperURL) + "\" target=\"oper\">" + HttpUtility.HtmlEncode(sOperator) + "</a>";
                 }
 
 
@@ -372,7 +373,7 @@ public class DBAccess
                     sGroupURL = sGroupURL.Replace("'", "");
                     if ((sGroupURL.IndexOf("http://") != 0) && (sGroupURL.IndexOf("https://") != 0))
                         sGroupURL = "http://" + sGroupURL;
-                    sGrp = "<a href=\"" + sGroupURL + "\" target=\"group\">" + sGroup + "</a>";
+                    sGrp = "<a href=\"" + HttpUtility.HtmlAttributeEncode(sGroupURL) + "\" target=\"group\">" + HttpUtility.HtmlEncode(sGroup) + "</a>";
                 }
 
                 //visibility
@@ -544,6 +545,7 @@ public class DBAccess
         }
         catch (Exception ex)
         {
+            Con.Close();
             System.Diagnostics.EventLog.WriteEntry(@"uVMS", ex.Message);
         }
 
@@ -1382,8 +1384,8 @@ public class DBAccess
                 sName = sName.Substring(0, 50);
             if (sCamSettings.Length > 250)
                 sCamSettings = sCamSettings.Substring(0, 250);
-            if (sPTZ.Length > 50)
-                sPTZ = sPTZ.Substring(0, 50);
+            if (sPTZ.Length > 100)
+                sPTZ = sPTZ.Substring(0, 100);
 
             SqlConnection Con = new SqlConnection();
             Con.ConnectionString = Application["ConnectionString"].ToString();
@@ -1811,6 +1813,7 @@ public class DBAccess
         catch (Exception ex)
         {
             System.Diagnostics.EventLog.WriteEntry(@"uVMS", ex.Message);
+            throw;
         }
     }
 
@@ -2225,7 +2228,7 @@ public class DBAccess
                     sOperURL = sOperURL.Replace("'", ""); ;
                     if ((sOperURL.IndexOf("http://") != 0) && (sOperURL.IndexOf("https://") != 0))
                         sOperURL = "http://" + sOperURL;
-                    sOperator1 = "<a href=\"" + sOperURL + "\" target=\"oper\">" + sOper + "</a>";
+                    sOperator1 = "<a href=\"" + HttpUtility.HtmlAttributeEncode(sOperURL) + "\" target=\"oper\">" + HttpUtility.HtmlEncode(sOper) + "</a>";
                 }
 
 
@@ -2246,7 +2249,7 @@ public class DBAccess
                     sGroupURL = sGroupURL.Replace("'", "");
                     if ((sGroupURL.IndexOf("http://") != 0) && (sGroupURL.IndexOf("https://") != 0))
                         sGroupURL = "http://" + sGroupURL;
-                    sGroupName1 = "<a href=\"" + sGroupURL + "\" target=\"group\">" + sGroupName + "</a>";
+                    sGroupName1 = "<a href=\"" + HttpUtility.HtmlAttributeEncode(sGroupURL) + "\" target=\"group\">" + HttpUtility.HtmlEncode(sGroupName) + "</a>";
                 }
 
 
@@ -2988,7 +2991,7 @@ public class DBAccess
                 //current time in interval
                 {
                     DateTime dtNow = new DateTime(2000, 1, 1, DateTime.Now.Hour, DateTime.Now.Minute, 0);
-                    bNowInInterval = bNowInInterval || ((dtNow >= recordStartMap[sKey]) && (dtNow <= recordStopMap[sKey]));
+                    bNowInInterval = bNowInInterval || (recordStopMap.ContainsKey(sKey) && (dtNow >= recordStartMap[sKey]) && (dtNow <= recordStopMap[sKey]));
                 }
             }
         }

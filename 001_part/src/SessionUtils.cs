@@ -215,6 +215,7 @@ public class SessionUtils
             {
                 RegistryKey rk = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\UArchivalServer");
                 object o = rk.GetValue("ImagePath");
+                rk.Close();
                 sArchPath = o.ToString();
                 sArchPath = sArchPath.Substring(0, sArchPath.Length-20);
                 sArchPath = sArchPath + @"\ArchivalRoot";
