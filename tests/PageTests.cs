@@ -157,6 +157,14 @@ namespace Tests
             c.Get("ViewFlash.aspx?IP=10.0.0.1:5119&Alias=cam1&Name=Door&RT=1");
             Assert.Equal("Door", c.Text("LabelCam"));
             Assert.Equal("rtmp://10.0.0.1:5119/live/cam1", c.Text("player"));
+            // The name shows as text.
+            c.Get("ViewFlash.aspx?IP=10.0.0.1:5119&Alias=cam1&Name=R%26D%20%3C2%3E");
+            Assert.Contains("<span id=\"LabelCam\">R&amp;D &lt;2&gt;</span>", c.Html);
+            // The session goes only to a player on the portal's own host.
+            c.Get("ViewFlash.aspx?IP=10.0.0.1:5119&Alias=cam1&Name=Door&SID=1");
+            Assert.Equal("rtmp://10.0.0.1:5119/live/cam1", c.Text("player"));
+            c.Get("ViewFlash.aspx?IP=127.0.0.1:5119&Alias=cam1&Name=Door&SID=1");
+            Assert.Matches("^rtmp://127.0.0.1:5119/live/cam1\\\\{6}SID:\\w+$", c.Text("player"));
             c.Get("ViewFlash.aspx?IP=10.0.0.1:5119&File=v1_s\\rec.mp4&Name=Rec");
             Assert.Equal("rtmp://10.0.0.1:5119/vod/v1_s\\\\rec.mp4", c.Text("player"));
             c.Get("ViewUMS.aspx?IP=10.0.0.1:5119&Protocol=TCP&Alias=cam1&Name=Door");
@@ -179,6 +187,10 @@ namespace Tests
                 Assert.Equal("640", cells[0].Groups[1].Value);
                 Assert.Equal("Door", cells[0].Groups[3].Value);
                 Assert.StartsWith("rtmp://10.0.0.1:5119/live/" + first, cells[0].Groups[4].Value);
+                // The session goes only into links to the portal's own host.
+                Assert.EndsWith("SID:", cells[0].Groups[4].Value);
+                op.Get("ViewGroupFlash.aspx?Operator=" + user + "&Group=Lobby&IP=127.0.0.1");
+                Assert.Matches("^rtmp://127.0.0.1:5119/live/" + first + "\\\\{6}SID:\\w+</td>", Regex.Match(op.Html, "rtmp://[^<]*</td>").Value);
 
                 for (int i = 2; i <= 5; i++)
                     Cameras.New(op, user, "Lobby", "Cam" + i, Cameras.Static, 0, 2, 2);

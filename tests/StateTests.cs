@@ -169,6 +169,13 @@ namespace Tests
             Assert.Contains("\nline\n" + owner + "\nfield\n" + user + "\nfield\nFirst\nfield\nLast\nfield\n", list);
             Assert.Equal("", op.State("GetRegUsers", "\nline\n" + Stamp(list, "UsersList")));
 
+            // Another operator's user, or rights outside a registered user's, are refused.
+            Client other = Accounts.LoggedIn(Accounts.Operator(false));
+            Assert.Equal("ERROR", other.State("UpdateRegUser", user, "1"));
+            Assert.Equal("ERROR", other.State("DeleteRegUser" + user));
+            Assert.Equal("ERROR", op.State("UpdateRegUser", user, "0"));
+            Assert.Equal(5, Convert.ToInt32(m_Portal.Sql("SELECT Usertype from Users WHERE Username = @p0", user)));
+
             // Rights 1 + 2: a registered viewer; the user's session is ended.
             op.State("UpdateRegUser", user, "1");
             Assert.Equal(3, Convert.ToInt32(m_Portal.Sql("SELECT Usertype from Users WHERE Username = @p0", user)));

@@ -1226,6 +1226,7 @@ public class DBAccess
                     ui.sInfo = "";
 
                 ui.usertype = (Definitions.UserType)DR.GetInt16(8);
+                ui.sOwner = DR.GetString(9);
 
                 ui.sURL = DR.GetString(10);
                 if (ui.sURL == "none")

@@ -133,7 +133,7 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                     String[] sArgs = sCurrMessages[i].Substring(14).Split(Definitions.m_MessageFieldSeparator, StringSplitOptions.RemoveEmptyEntries);
                     int nConcurRecLimit = -1;
                     try {
-                        nConcurRecLimit = Convert.ToInt32(ConfigurationManager.AppSettings["ConcurrentRecordingsLimit"]);
+                        nConcurRecLimit = Convert.ToInt32(ConfigurationManager.AppSettings["ConcurrentRecordingsLimit"] ?? "-1");
                         if (nConcurRecLimit < -1)
                             nConcurRecLimit = -1;
                     }
@@ -523,7 +523,7 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                         if (sOperator == Session["Username"].ToString() || sOperator == "admin") {
                             if (sFilePath != "") {
                                 try { File.Delete(sFilePath); }
-                                catch (Exception ex1) { }
+                                catch (Exception ex1) { continue; }
                                 DBAccess.DeleteFile(Application, sRecFileID);
                             }
                         }
@@ -569,6 +569,7 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                                             }
                                             catch (Exception ex2){
                                                 EventLog.WriteEntry("uVMS", ex2.Message);
+                                                continue;
                                             }
                                         }
                                         DBAccess.UpdateFile(Application, sCurrItem[0], egVisNew, ePlayerTypeNew, sNewFilePath);
@@ -903,6 +904,9 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                         Response.Write("ERROR"); break;
                     }
                     String sUserToDel = sCurrMessages[i].Substring(13);
+                    if (!MayManageUser(sUserToDel)) {
+                        Response.Write("ERROR"); break;
+                    }
                     DBAccess.DeleteUser(Application, sUserToDel);
                     DBAccess.AddToSysLog(Application, Session["Username"].ToString(), "Delete User: " + sUserToDel);
                     //Cleanup session in case user is logged in
@@ -922,6 +926,9 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                     }
                     String[] sArgs = sCurrMessages[i].Substring(13).Split(Definitions.m_MessageFieldSeparator, StringSplitOptions.RemoveEmptyEntries);
                     Definitions.UserType eNewOpType = (Definitions.UserType)(Convert.ToInt32(sArgs[1]) + 2);
+                    if (!MayManageUser(sArgs[0]) || eNewOpType < Definitions.UserType.RegisteredViewer || eNewOpType > Definitions.UserType.RegisteredViewerAndCamera) {
+                        Response.Write("ERROR"); break;
+                    }
                     DBAccess.UpdateUserType(Application, sArgs[0], eNewOpType);
                     DBAccess.AddToSysLog(Application, Session["Username"].ToString(), "Update User Rights: " + sArgs[0]);
                     //Cleanup session in case user is logged in
@@ -1075,7 +1082,18 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                 }
             }
         }
-        catch { }
+        catch (Exception ex) {
+            EventLog.WriteEntry("uVMS", "Exception processing messages: " + ex.Message);
+        }
+    }
+    /// <summary>
+    /// A registered user may be changed or deleted by the operator who owns it, or by admin.
+    /// </summary>
+    private bool MayManageUser(String sUser)
+    {
+        Definitions.UVMSUser user = DBAccess.GetUserInfo(Application, sUser);
+        return user != null && user.usertype >= Definitions.UserType.RegisteredViewer &&
+            (user.sOwner == Session["Username"].ToString() || (Definitions.UserType)Session["Usertype"] == Definitions.UserType.Admin);
     }
     private bool GetSelfCameraFeed(ref String sSelfCamFeed)
     {

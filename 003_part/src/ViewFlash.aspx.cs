@@ -23,10 +23,10 @@ public partial class ViewFlash : System.Web.UI.Page
         try
         {
             m_sPlayerStyle = System.Configuration.ConfigurationManager.AppSettings["Player_glow_or_quick"].ToString();
-            LabelCam.Text = HttpUtility.UrlDecode(Request.Params["Name"]);
+            LabelCam.Text = HttpUtility.HtmlEncode(HttpUtility.UrlDecode(Request.Params["Name"]));
             String sStringToAppend = "";
 
-            if (Request.Params["SID"] != null)
+            if (Request.Params["SID"] != null && Request.Params["IP"].Split(':')[0] == Request.Url.Host)
             {
                 sStringToAppend = "\\\\\\\\\\\\SID:" + Session.SessionID;
             }

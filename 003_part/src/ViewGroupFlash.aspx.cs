@@ -59,7 +59,7 @@ public partial class ViewGroupFlash : System.Web.UI.Page
             m_sProtocol = ConfigurationManager.AppSettings["GroupViewUMSProtocol"].ToString();
             m_sPlayerStyle = ConfigurationManager.AppSettings["Player_glow_or_quick"].ToString();
             string sPort = Application["MSPort"].ToString();
-            string sSID = Session.SessionID;
+            string sSID = m_sIP == Request.Url.Host ? Session.SessionID : "";
 
             if (ConfigurationManager.AppSettings["GroupViewFlashRealTime"].ToString() == "1")
             {

@@ -55,7 +55,7 @@ public partial class ViewGroupUMS : System.Web.UI.Page
             m_sOperator = System.Web.HttpUtility.UrlDecode(Request.Params["Operator"]);
             m_sGroup = System.Web.HttpUtility.UrlDecode(Request.Params["Group"]);
             m_sIP = Request.Params["IP"];
-            m_sSID = Session.SessionID;
+            m_sSID = m_sIP == Request.Url.Host ? Session.SessionID : "";
             m_sProtocol = ConfigurationManager.AppSettings["GroupViewUMSProtocol"].ToString();
             m_sPort = Application["MSPort"].ToString();
             if (m_sProtocol == "HTTPS")

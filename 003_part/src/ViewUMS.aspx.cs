@@ -49,10 +49,10 @@ public partial class ViewUMS : System.Web.UI.Page
             m_sProtocol = HttpUtility.JavaScriptStringEncode(Request.Params["Protocol"]);
 
             // optional.
-            if (Request.Params["SID"] != null)
+            if (Request.Params["SID"] != null && Request.Params["IP"].Split(':')[0] == Request.Url.Host)
             {
                 // The SID parameter is only tested for presence; its value is ignored and the
-                // current session id is used instead.
+                // current session id is used instead, for a player on this portal's own host only.
                 m_sSID = Session.SessionID;
             }
         }
