@@ -292,15 +292,17 @@ public class ArchivalMonitor
         // The folder of each month from startTime's to endTime's is searched, so a window that
         // crosses the end of a month finds the files of both months.
         for (DateTime month = new DateTime(startTime.Year, startTime.Month, 1); month <= endTime; month = month.AddMonths(1))
-        try
         {
-            string sFolder = sArchFolder + "\\127.0.0.1\\" + sAlias + "\\" + month.Year.ToString() + "\\" + month.Month.ToString("d2");
+            try
+            {
+                string sFolder = sArchFolder + "\\127.0.0.1\\" + sAlias + "\\" + month.Year.ToString() + "\\" + month.Month.ToString("d2");
 
-            // Any failure, such as a month folder that does not exist yet, leaves that month out
-            // instead of throwing.
-            RecursiveFileSearch(sFolder, list, startTime, endTime);
+                // Any failure, such as a month folder that does not exist yet, leaves that month
+                // out instead of throwing.
+                RecursiveFileSearch(sFolder, list, startTime, endTime);
+            }
+            catch { }
         }
-        catch { }
 
         return list;
     }
