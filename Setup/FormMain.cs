@@ -9,9 +9,9 @@ namespace Setup
 {
     public partial class FormMain : Form
     {
-        private bool m_bMediaServerSExists = false;
+        private bool m_bMediaServerExists = false;
         private bool m_bArchivalServerExists = false;
-        bool m_bIstalling = false;
+        bool m_bInstalling = false;
 
         public FormMain()
         {
@@ -22,14 +22,14 @@ namespace Setup
         {
             // This flag blocks closing the form while the handler runs. DoEvents lets close
             // requests through, so it must stay set until every exit path clears it.
-            m_bIstalling = true;
+            m_bInstalling = true;
             try
             {
                 // Nothing re-enables the button, so after any failure the setup must be restarted
                 // to try again.
                 buttonInstall.Enabled = false;
 
-                if (!m_bMediaServerSExists)
+                if (!m_bMediaServerExists)
                 {
                     labelStatus.Text = "Installing Unreal Media Server...";
                     Application.DoEvents();
@@ -54,7 +54,7 @@ namespace Setup
                     if (nVersion < 75)
                     {
                         labelStatus.Text = "Installation of Media Server failed. Can not continue.";
-                        m_bIstalling = false;
+                        m_bInstalling = false;
                         return;
                     }
 
@@ -80,7 +80,7 @@ namespace Setup
                     if (!CheckArchivalServer())
                     {
                         labelStatus.Text = "Installation of Archival Server failed. Can not continue.";
-                        m_bIstalling = false;
+                        m_bInstalling = false;
                         return;
                     }
 
@@ -137,7 +137,7 @@ namespace Setup
                 labelStatus.Text = "Installation failed.";
             }
 
-            m_bIstalling = false;
+            m_bInstalling = false;
         }
 
         private void FormMain_Load(object sender, EventArgs e)
@@ -180,17 +180,17 @@ namespace Setup
 
             if (nVersion != 0)
             {
-                m_bMediaServerSExists = true;
+                m_bMediaServerExists = true;
             }
 
             m_bArchivalServerExists = CheckArchivalServer();
 
-            if (!m_bMediaServerSExists || !m_bArchivalServerExists)
+            if (!m_bMediaServerExists || !m_bArchivalServerExists)
             {
                 labelPre.Text = "The following prerequisites will be installed prior to uVMS:";
             }
 
-            if (!m_bMediaServerSExists)
+            if (!m_bMediaServerExists)
             {
                 // The label is built with +=, giving e.g. "Unreal Media Server and Unreal Archival
                 // Server". This relies on Load running once.
@@ -212,7 +212,7 @@ namespace Setup
 
         private void FormMain_FormClosing(object sender, FormClosingEventArgs e)
         {
-            if (m_bIstalling)
+            if (m_bInstalling)
             {
                 e.Cancel = true;
             }

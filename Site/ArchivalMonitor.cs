@@ -111,7 +111,7 @@ public class ArchivalMonitor
                         {
                             try
                             {
-                                ArchiveControl.GetSourceStatus("127.0.0.1", (string)sAlias, ref source_status);
+                                ArchiveControl.GetSourceStatus("127.0.0.1", sAlias, ref source_status);
                             }
                             catch
                             {
@@ -155,7 +155,7 @@ public class ArchivalMonitor
 
                             // The status stored in the context is updated only here. The
                             // transition test below compares the previous pass's status with the
-                            // current one, so it must run before line 164 overwrites it.
+                            // current one, so it must run before the end of this block overwrites it.
                             if (m_RecTasks[sAlias].srcStatus.Status != source_status.Status)
                             {
                                 // recording state changed

@@ -959,11 +959,11 @@ public class DBAccess
                             {
                                 objArchiver.GetSourceStatus(@"127.0.0.1", sAlias, ref objStatus);
 
-                                if ((objStatus.Status == 4) || (objStatus.Status == 5) || (objStatus.Status == 11))
+                                if ((objStatus.Status == (int)UArchivalSourceState.UARCHIVAL_SOURCE_STATUS_RECORDING) || (objStatus.Status == (int)UArchivalSourceState.UARCHIVAL_SOURCE_STATUS_REACTIVATING) || (objStatus.Status == (int)UArchivalSourceState.UARCHIVAL_SOURCE_STATUS_RESTART))
                                 {
                                     sIsRec = "1";
                                 }
-                                else if ((objStatus.Status == 2) || (objStatus.Status == 3) || (objStatus.Status == 10))
+                                else if ((objStatus.Status == (int)UArchivalSourceState.UARCHIVAL_SOURCE_STATUS_ESTABLISH) || (objStatus.Status == (int)UArchivalSourceState.UARCHIVAL_SOURCE_STATUS_ESTABLISH_REGISTER) || (objStatus.Status == (int)UArchivalSourceState.UARCHIVAL_SOURCE_STATUS_SERVICETOIDLE))
                                 {
                                     sIsRec = "2";
                                 }
@@ -1041,10 +1041,10 @@ public class DBAccess
 
             while (DR.Read())
             {
-                GroupID agr;
-                agr = new GroupID();
-                agr.sName = DR.GetString(0);
-                agr.sOwner = DR.GetString(1);
+                GroupID gid;
+                gid = new GroupID();
+                gid.sName = DR.GetString(0);
+                gid.sOwner = DR.GetString(1);
 
                 Definitions.VisibilityLevels visLevel = (Definitions.VisibilityLevels)DR.GetInt16(2);
 
@@ -1054,13 +1054,13 @@ public class DBAccess
 
                 Definitions.PlayerType playerType = (Definitions.PlayerType)DR.GetInt16(6);
 
-                GroupAttributes ggr;
-                ggr = new GroupAttributes();
-                ggr.vis = visLevel;
-                ggr.sURL = sURL;
-                ggr.playertype = playerType;
+                GroupAttributes attributes;
+                attributes = new GroupAttributes();
+                attributes.vis = visLevel;
+                attributes.sURL = sURL;
+                attributes.playertype = playerType;
 
-                infoMap.Add(agr, ggr);
+                infoMap.Add(gid, attributes);
             }
 
             DR.Close();
@@ -1949,8 +1949,8 @@ public class DBAccess
         DateTime dt = DateTime.Now;
         try
         {
-            char[] trimchars = { '/' };
-            string[] vtime = sTime.Split(trimchars, StringSplitOptions.RemoveEmptyEntries);
+            char[] dateSeparators = { '/' };
+            string[] vtime = sTime.Split(dateSeparators, StringSplitOptions.RemoveEmptyEntries);
             dt = new DateTime(Convert.ToInt32(vtime[2]), Convert.ToInt32(vtime[1]), Convert.ToInt32(vtime[0]));
         }
         catch
@@ -2063,7 +2063,7 @@ public class DBAccess
         string sResults = "";
 
         //time
-        char[] trimchars = { '/' };
+        char[] dateSeparators = { '/' };
         try
         {
             DateTime time1 = DateTime.Now;
@@ -2071,7 +2071,7 @@ public class DBAccess
             {
                 if (sTime1 != " ")
                 {
-                    string[] vtime = sTime1.Split(trimchars, StringSplitOptions.RemoveEmptyEntries);
+                    string[] vtime = sTime1.Split(dateSeparators, StringSplitOptions.RemoveEmptyEntries);
                     time1 = new DateTime(Convert.ToInt32(vtime[2]), Convert.ToInt32(vtime[1]), Convert.ToInt32(vtime[0]));
                 }
             }
@@ -2085,7 +2085,7 @@ public class DBAccess
             {
                 if (sTime2 != " ")
                 {
-                    string[] vtime = sTime2.Split(trimchars, StringSplitOptions.RemoveEmptyEntries);
+                    string[] vtime = sTime2.Split(dateSeparators, StringSplitOptions.RemoveEmptyEntries);
                     time2 = new DateTime(Convert.ToInt32(vtime[2]), Convert.ToInt32(vtime[1]), Convert.ToInt32(vtime[0]), 23, 59, 59);
                 }
             }

@@ -179,11 +179,10 @@ namespace ASP
                 }
 
                 Dictionary<string, string> OldBroadcasts = null;
-                Object o = Application;
                 // The new map replaces the old one under the Application lock, so readers see
                 // either the whole previous map or the whole new one. The old map is kept to
                 // compute which aliases appeared and which disappeared.
-                lock (o)
+                lock (Application)
                 {
                     OldBroadcasts = (Dictionary<string, string>)Application["DynamicBroadcasts"];
                     Application["DynamicBroadcasts"] = Broadcasts;
@@ -442,7 +441,7 @@ namespace ASP
                                 string sPath = "";
                                 // Public cameras record under a "\p" subfolder and all others
                                 // under "\s".
-                                string sImportButtonTooltipShare = vis == Definitions.VisibilityLevels.Public ? "\\p" : "\\s";
+                                string sShareFolder = vis == Definitions.VisibilityLevels.Public ? "\\p" : "\\s";
 
                                 DBAccess.GetFolders(Application, sCreator, sGroupName, out sFolder, out sPath);
 
@@ -464,7 +463,7 @@ namespace ASP
                                     }
 
                                     ArchivalAdminCOMObject.AddLiveSource("127.0.0.1", item.sAlias, sBindingInfo,
-                                                                        sFolder + sImportButtonTooltipShare, (uint)chunkInSec, "uVMS", sBindingInfo);
+                                                                        sFolder + sShareFolder, (uint)chunkInSec, "uVMS", sBindingInfo);
                                     ArchivalAdminCOMObject.Commit();
                                 }
 
@@ -494,7 +493,7 @@ namespace ASP
                                         stat.Status == (int)UARCHIVALSERVERLib.UA_JOB_STATUS_EX.UA_JS_NO_INPUT_AVAILABLE)
                                 {
                                     Monitor.AddRecordingTask(stat, item.sAlias, sCreator, sLogFormat, "---", sGroupName,
-                                                             sBindingInfo, sFolder + sImportButtonTooltipShare, sPath, vis, now, " ",
+                                                             sBindingInfo, sFolder + sShareFolder, sPath, vis, now, " ",
                                                              " ", " ", " ", " ", playertype, false);
                                 }
                                 else
@@ -674,10 +673,10 @@ namespace ASP
             if (bvista)
             {
                 string shareDocuments = System.Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-                char[] trimMeMaybe = { '"', '\\' };
+                char[] charsToTrim = { '"', '\\' };
                 // Quotes and trailing backslashes are trimmed so that the appended "\Unreal
                 // Streaming Technologies" does not produce a double separator.
-                shareDocuments = shareDocuments.Trim(trimMeMaybe);
+                shareDocuments = shareDocuments.Trim(charsToTrim);
                 return shareDocuments + "\\Unreal Streaming Technologies";
             }
 
@@ -699,9 +698,9 @@ namespace ASP
                     return;
 
                 //remove "\UMediaServer.exe"
-                char[] trimMeMaybe = { '"', '\\' };
+                char[] charsToTrim = { '"', '\\' };
                 string sPath = o.ToString();
-                sPath = sPath.Trim(trimMeMaybe);
+                sPath = sPath.Trim(charsToTrim);
 
                 sPath = GetUnrealFolder(sPath, "UMediaServer.exe") + "\\config.ums";
 

@@ -260,9 +260,9 @@ public class SessionUtils
         {
             archCtrl = new UArchivalControlClass();
             ((IUArchivalControl)archCtrl).GetSourceStatus("127.0.0.1", sAlias, ref stat);
-            // A status above 1 is treated as still archiving; the short pause gives the stop time
+            // A status above registered is treated as still archiving; the short pause gives the stop time
             // to take effect before the source is removed.
-            if(stat.Status > 1)
+            if(stat.Status > (int)UA_JOB_STATUS_EX.UA_JS_REGISTERED)
             {
                 try
                 {

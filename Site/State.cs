@@ -76,8 +76,8 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                     if (bFeedsMapUpdated) {
                         String sFeedsMap = ""; 
                         lock (UpdateMap) {
-                            sFeedsMap = ((Definitions.UpdateValue)UpdateMap[sSessionOwner]).sData;
-                            sCurrFeedsTime = ((Definitions.UpdateValue)UpdateMap[sSessionOwner]).sTime;
+                            sFeedsMap = UpdateMap[sSessionOwner].sData;
+                            sCurrFeedsTime = UpdateMap[sSessionOwner].sTime;
                         }
                         Response.Write("PublicFeedsList" + sCurrFeedsTime + Definitions.m_MessageLineSeparator[0] + sSelfCamFeed + sFeedsMap + Definitions.m_MessagesSeparator[0]);
                     }
@@ -99,7 +99,7 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                     if (bFeedsMapUpdated) {
                         String sFeedsMap = DBAccess.LoadOperatorFeeds(Application, Session["Username"].ToString());
                         lock (UpdateMap) {
-                            sCurrFeedsTime = ((Definitions.UpdateValue)UpdateMap[sSessionOwner]).sTime;
+                            sCurrFeedsTime = UpdateMap[sSessionOwner].sTime;
                         }
                         Response.Write("OperatorFeeds" + sCurrFeedsTime + Definitions.m_MessageLineSeparator[0] + sFeedsMap + Definitions.m_MessagesSeparator[0]);
                     }
@@ -121,7 +121,7 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                     if (bTreeUpdated) {
                         String sTreeMap = DBAccess.LoadOperatorTree(Application, Session); 
                         lock (UpdateMap) {
-                            sCurTreeData = ((Definitions.UpdateValue)UpdateMap[sSessionOwner]).sData;
+                            sCurTreeData = UpdateMap[sSessionOwner].sData;
                         }
                         Response.Write("OperatorTree" + sCurTreeData + Definitions.m_MessageLineSeparator[0] + sTreeMap + Definitions.m_MessagesSeparator[0]);
                     }
@@ -149,7 +149,7 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                     }
                     DBAccess.AddToSysLog(Application, Session["Username"].ToString(), "Start Recording: " + sArgs[2] + "/" + sArgs[3] + " (Alias: " + sArgs[0] + ")");
                     Definitions.VisibilityLevels eVisLevel = (Definitions.VisibilityLevels)Convert.ToInt32(sArgs[5]);
-                    String sArchData = (eVisLevel == Definitions.VisibilityLevels.Public ? "\\p" : "\\s");
+                    String sShareFolder = (eVisLevel == Definitions.VisibilityLevels.Public ? "\\p" : "\\s");
                     Definitions.PlayerType ePlayerType = (Definitions.PlayerType)Convert.ToInt32(sArgs[11]);
 
                     int nSplitSec = 60;
@@ -161,8 +161,8 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                     catch (Exception ex2) { }
 
                     try {
-                        String sGroupNum = ""; String sGroupName = "";
-                        DBAccess.GetFolders(Application, sArgs[1], sArgs[2], out sGroupNum, out sGroupName);
+                        String sArchFolder = ""; String sVirtFolder = "";
+                        DBAccess.GetFolders(Application, sArgs[1], sArgs[2], out sArchFolder, out sVirtFolder);
                         UArchivalAdminLib.UArchivalAdmin UAAdmin =
                             (UArchivalAdminLib.UArchivalAdmin)Application["ArchivalAdminCOMObject"];
                         lock (UAAdmin) {
@@ -171,7 +171,7 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                                 UAAdmin.Commit();
                             }
                             catch (Exception ex3) { }
-                            UAAdmin.AddLiveSource("127.0.0.1", sArgs[0], sArgs[3], sGroupNum + sArchData, (uint)nSplitSec, "uVMS", sArgs[3]);
+                            UAAdmin.AddLiveSource("127.0.0.1", sArgs[0], sArgs[3], sArchFolder + sShareFolder, (uint)nSplitSec, "uVMS", sArgs[3]);
                             UAAdmin.Commit();
                         }
                         DateTime tmCurr = System.DateTime.Now;
@@ -181,11 +181,11 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                         UARCHIVALSERVERLib.SOURCE_STATUS tStatus = new UARCHIVALSERVERLib.SOURCE_STATUS();
                         ArchCntrl.GetSourceStatus("127.0.0.1", sArgs[0], ref tStatus);
                         
-                        if (tStatus.Status == 2 || tStatus.Status == 3 ||
-                            tStatus.Status == 10 || tStatus.Status == 4 || tStatus.Status == 5 || tStatus.Status == 11) {
+                        if (tStatus.Status == (int)UArchivalSourceState.UARCHIVAL_SOURCE_STATUS_ESTABLISH_REGISTER || tStatus.Status == (int)UArchivalSourceState.UARCHIVAL_SOURCE_STATUS_ESTABLISH ||
+                            tStatus.Status == (int)UArchivalSourceState.UARCHIVAL_SOURCE_STATUS_SERVICETOIDLE || tStatus.Status == (int)UArchivalSourceState.UARCHIVAL_SOURCE_STATUS_RECORDING || tStatus.Status == (int)UArchivalSourceState.UARCHIVAL_SOURCE_STATUS_REACTIVATING || tStatus.Status == (int)UArchivalSourceState.UARCHIVAL_SOURCE_STATUS_RESTART) {
                             ArchivalMonitor mgrArchMon = (ArchivalMonitor)Application["ArchivalMonitor"];
                             mgrArchMon.AddRecordingTask(tStatus, sArgs[0], sArgs[1], sArgs[4], Session["Username"].ToString(), sArgs[2],
-                                    sArgs[3], sGroupNum + sArchData, sGroupName, eVisLevel, tmCurr, sArgs[6], sArgs[7], sArgs[8], sArgs[9], sArgs[10], ePlayerType, true);
+                                    sArgs[3], sArchFolder + sShareFolder, sVirtFolder, eVisLevel, tmCurr, sArgs[6], sArgs[7], sArgs[8], sArgs[9], sArgs[10], ePlayerType, true);
                             int nRecLimit = -1;
                             try {
                                 nRecLimit = Convert.ToInt32(ConfigurationManager.AppSettings["ManualRecordingTimeLimit"]);
@@ -258,9 +258,9 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                         }
                         else {
                             String sCamAlias = "uVMS_" + System.Guid.NewGuid().ToString().Remove(8, 16);
-                            AutoServerConfigLib.Manager m_AutoServerManager =
+                            AutoServerConfigLib.Manager autoServerConfigMgr =
                                 (AutoServerConfigLib.Manager)Application["AutoServerConfigCOMObject"];
-                            AddNewBroadcastToMediaServer(sCamAlias, m_AutoServerManager, sArgs[2], sArgs[3], nAuth);
+                            AddNewBroadcastToMediaServer(sCamAlias, autoServerConfigMgr, sArgs[2], sArgs[3], nAuth);
 
                             DBAccess.AddNewCamera(Application, sArgs[0], sArgs[1], sCamAlias, sArgs[2],
                                 egVisLevel, sArgs[3], sArgs[6], ePlayerType);
@@ -293,17 +293,17 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                     Definitions.PlayerType ePlayerType = (Definitions.PlayerType)Convert.ToInt32(sArgs[10]);
                     if (egVisLevel == Definitions.VisibilityLevels.InheritFromGroup) ePlayerType = Definitions.PlayerType.InheritFromGroup;
                     try {
-                        AutoServerConfigLib.Manager m_AutoServerManager =
+                        AutoServerConfigLib.Manager autoServerConfigMgr =
                             (AutoServerConfigLib.Manager)Application["AutoServerConfigCOMObject"];
                         if (sArgs[0].IndexOf("full") == 0) {
-                            m_AutoServerManager.RemoveLiveBroadcast(sArgs[3]);
-                            AddNewBroadcastToMediaServer(sArgs[3], m_AutoServerManager, sArgs[4], sArgs[5], nAuth);
+                            autoServerConfigMgr.RemoveLiveBroadcast(sArgs[3]);
+                            AddNewBroadcastToMediaServer(sArgs[3], autoServerConfigMgr, sArgs[4], sArgs[5], nAuth);
                         }
                         else {
                             if (eFeedsMapVis != eFeedsMapVisOld) {
-                                m_AutoServerManager.SetResourceAuthentication(sArgs[3], nAuth, 0);
+                                autoServerConfigMgr.SetResourceAuthentication(sArgs[3], nAuth, 0);
                                 if (nAuth == 4)
-                                    m_AutoServerManager.DisconnectResourcePlayers(sArgs[3], true);
+                                    autoServerConfigMgr.DisconnectResourcePlayers(sArgs[3], true);
                             }
                         }
 
@@ -365,9 +365,9 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                     try {
                         DBAccess.DeleteCamera(Application, sArgs[3]);
                         DBAccess.RemoveScheduleItem(Application, sArgs[3], false, true);
-                        AutoServerConfigLib.Manager m_AutoServerManager =
+                        AutoServerConfigLib.Manager autoServerConfigMgr =
                             (AutoServerConfigLib.Manager)Application["AutoServerConfigCOMObject"];
-                        m_AutoServerManager.RemoveLiveBroadcast(sArgs[3]);
+                        autoServerConfigMgr.RemoveLiveBroadcast(sArgs[3]);
                         UArchivalAdminLib.UArchivalAdmin UAAdmin =
                             (UArchivalAdminLib.UArchivalAdmin)Application["ArchivalAdminCOMObject"];
                         lock (UAAdmin) {
@@ -396,9 +396,9 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                     Definitions.VisibilityLevels egVisLevel = (Definitions.VisibilityLevels)Convert.ToInt32(sArgs[3]);
                     Definitions.PlayerType ePlayerType = (Definitions.PlayerType)Convert.ToInt32(sArgs[4]);
                     try {
-                        String sNumber = ""; String sName = "";
-                        SessionUtils.EnsureVirtualFolder(Application, sArgs[1], ref sNumber, ref sName);
-                        DBAccess.AddNewGroup(Application, sArgs[0], sArgs[1], sArgs[2], egVisLevel, sName, sNumber, ePlayerType);
+                        String sArchPath = ""; String sVirtFolder = "";
+                        SessionUtils.EnsureVirtualFolder(Application, sArgs[1], ref sArchPath, ref sVirtFolder);
+                        DBAccess.AddNewGroup(Application, sArgs[0], sArgs[1], sArgs[2], egVisLevel, sVirtFolder, sArchPath, ePlayerType);
                     }
                     catch (Exception ex) {
                         Response.Write("ERROR:" + mlLang.GetString("IDS_SERVERERROR", Session["Language"].ToString(), "Server error. Please try again later."));
@@ -428,11 +428,11 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                             if (sArgs[1] != sArgs[2]) //Rename, need to do it fist before updating feedsmaps below because they use oldgroup name
                                 DBAccess.UpdateCameraNewGroupName(Application, tmpItem.sAlias, sArgs[1]);
                             if (egVisLevelOld != egVisLevel && tmpItem.Vis == Definitions.VisibilityLevels.InheritFromGroup) {
-                                AutoServerConfigLib.Manager m_AutoServerManager =
+                                AutoServerConfigLib.Manager autoServerConfigMgr =
                                 (AutoServerConfigLib.Manager)Application["AutoServerConfigCOMObject"];
-                                m_AutoServerManager.SetResourceAuthentication(tmpItem.sAlias, nAuth, 0);
+                                autoServerConfigMgr.SetResourceAuthentication(tmpItem.sAlias, nAuth, 0);
                                 if (nAuth == 4)
-                                    m_AutoServerManager.DisconnectResourcePlayers(tmpItem.sAlias, true);
+                                    autoServerConfigMgr.DisconnectResourcePlayers(tmpItem.sAlias, true);
                             }
                         }
                     }
@@ -459,9 +459,9 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                         foreach (Definitions.CameraBaseData tmpItem in listCameras) {
                             DBAccess.DeleteCamera(Application, tmpItem.sAlias);
                             DBAccess.RemoveScheduleItem(Application, tmpItem.sAlias, false, true);
-                            AutoServerConfigLib.Manager m_AutoServerManager =
+                            AutoServerConfigLib.Manager autoServerConfigMgr =
                                 (AutoServerConfigLib.Manager)Application["AutoServerConfigCOMObject"];
-                            m_AutoServerManager.RemoveLiveBroadcast(tmpItem.sAlias);
+                            autoServerConfigMgr.RemoveLiveBroadcast(tmpItem.sAlias);
                             UArchivalAdminLib.UArchivalAdmin UAAdmin =
                                 (UArchivalAdminLib.UArchivalAdmin)Application["ArchivalAdminCOMObject"];
                             lock (UAAdmin) {
@@ -473,14 +473,14 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                             }
                             nVisibilityArr[(int)tmpItem.Vis - 1] = 1;
                         }
-                        String sGroupName = DBAccess.DeleteGroup(Application, sArgs[0], sArgs[1]);
-                        if (sGroupName != "")
+                        String sVirtFolder = DBAccess.DeleteGroup(Application, sArgs[0], sArgs[1]);
+                        if (sVirtFolder != "")
                         {
                             try{
-                                AutoServerConfigLib.Manager m_AutoServerManager =
+                                AutoServerConfigLib.Manager autoServerConfigMgr =
                                     (AutoServerConfigLib.Manager)Application["AutoServerConfigCOMObject"];
-                                m_AutoServerManager.RemoveVirtualFolder(sGroupName + "_s");
-                                m_AutoServerManager.RemoveVirtualFolder(sGroupName + "_p");
+                                autoServerConfigMgr.RemoveVirtualFolder(sVirtFolder + "_s");
+                                autoServerConfigMgr.RemoveVirtualFolder(sVirtFolder + "_p");
                             }
                             catch (Exception ex){}
                         }
@@ -624,7 +624,7 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                     if (bTreeUpdated) {
                         String sTreeMap = DBAccess.LoadAdminTree(Application);
                         lock (UpdateMap) {
-                            sCurTreeData = ((Definitions.UpdateValue)UpdateMap["admin\n"]).sData;
+                            sCurTreeData = UpdateMap["admin\n"].sData;
                         }
                         Response.Write("AdminTree" + sCurTreeData + Definitions.m_MessageLineSeparator[0] + sTreeMap + Definitions.m_MessagesSeparator[0]);
                     }
@@ -637,9 +637,9 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                     String sGroupName = sCurrMessages[i].Substring(13);
                     DBAccess.AddToSysLog(Application, Session["Username"].ToString(), "Create Admin Group: " + sGroupName);
                     try {
-                        String sNumber = ""; String sName = "";
-                        SessionUtils.EnsureVirtualFolder(Application, sGroupName, ref sNumber, ref sName);
-                        DBAccess.AddNewGroup(Application, "admin", sGroupName, "none", Definitions.VisibilityLevels.Operators, sName, sNumber, Definitions.PlayerType.UMPUnicastTCP);
+                        String sArchPath = ""; String sVirtFolder = "";
+                        SessionUtils.EnsureVirtualFolder(Application, sGroupName, ref sArchPath, ref sVirtFolder);
+                        DBAccess.AddNewGroup(Application, "admin", sGroupName, "none", Definitions.VisibilityLevels.Operators, sVirtFolder, sArchPath, Definitions.PlayerType.UMPUnicastTCP);
                     }
                     catch (Exception ex) {
                         Response.Write("ERROR:" + mlLang.GetString("IDS_SERVERERROR", Session["Language"].ToString(), "Server error. Please try again later."));
@@ -655,9 +655,9 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                     String[] sArgs = sCurrMessages[i].Substring(16).Split(Definitions.m_MessageFieldSeparator, StringSplitOptions.RemoveEmptyEntries);
                     DBAccess.AddToSysLog(Application, Session["Username"].ToString(), "Update Admin Group: " + sArgs[2]);
                     try {
-                        String sNumber = sArgs[3]; String sName = "";
-                        SessionUtils.EnsureVirtualFolder(Application, sArgs[1], ref sNumber, ref sName);
-                        DBAccess.UpdateGroup(Application, sArgs[0], sArgs[1], sArgs[2], sNumber, sName);
+                        String sArchPath = sArgs[3]; String sVirtFolder = "";
+                        SessionUtils.EnsureVirtualFolder(Application, sArgs[1], ref sArchPath, ref sVirtFolder);
+                        DBAccess.UpdateGroup(Application, sArgs[0], sArgs[1], sArgs[2], sArchPath, sVirtFolder);
                         if (sArgs[1] != sArgs[2]) { //Rename, need to do it after updating virtual folders for feedsmap update
                             List<Definitions.CameraBaseData> listCameras = DBAccess.GetGroupCameras(Application, sArgs[0], sArgs[2], Definitions.VisibilityLevels.InheritFromGroup);
                             foreach (Definitions.CameraBaseData tmpItem in listCameras)
@@ -687,15 +687,15 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                             try{
                                 UARCHIVALSERVERLib.SOURCE_STATUS tStatus = new UARCHIVALSERVERLib.SOURCE_STATUS();
                                 ArchCntrl.GetSourceStatus("127.0.0.1", tmpItem.sAlias, ref tStatus);
-                                if (tStatus.Status > 1) {
+                                if (tStatus.Status > (int)UA_JOB_STATUS_EX.UA_JS_REGISTERED) {
                                     try { ArchCntrl.ManualStop("127.0.0.1", tmpItem.sAlias); }catch (Exception ex1){}
                                     System.Threading.Thread.Sleep(250);
                                 }
                             }
                             catch (Exception ex){}
-                            AutoServerConfigLib.Manager m_AutoServerManager =
+                            AutoServerConfigLib.Manager autoServerConfigMgr =
                                 (AutoServerConfigLib.Manager)Application["AutoServerConfigCOMObject"];
-                            m_AutoServerManager.RemoveLiveBroadcast(tmpItem.sAlias);
+                            autoServerConfigMgr.RemoveLiveBroadcast(tmpItem.sAlias);
                             UArchivalAdminLib.UArchivalAdmin UAAdmin =
                                 (UArchivalAdminLib.UArchivalAdmin)Application["ArchivalAdminCOMObject"];
                             lock (UAAdmin) {
@@ -709,10 +709,10 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                         String sGroupFolderName = DBAccess.DeleteGroup(Application, "admin", sGroupName);
                         if (sGroupFolderName != "") {
                             try {
-                                AutoServerConfigLib.Manager m_AutoServerManager =
+                                AutoServerConfigLib.Manager autoServerConfigMgr =
                                     (AutoServerConfigLib.Manager)Application["AutoServerConfigCOMObject"];
-                                m_AutoServerManager.RemoveVirtualFolder(sGroupFolderName + "_s");
-                                m_AutoServerManager.RemoveVirtualFolder(sGroupFolderName + "_p");
+                                autoServerConfigMgr.RemoveVirtualFolder(sGroupFolderName + "_s");
+                                autoServerConfigMgr.RemoveVirtualFolder(sGroupFolderName + "_p");
                             }
                             catch (Exception ex) {}
                         }
@@ -775,15 +775,15 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                                 try {
                                     UARCHIVALSERVERLib.SOURCE_STATUS tStatus = new UARCHIVALSERVERLib.SOURCE_STATUS();
                                     ArchCntrl.GetSourceStatus("127.0.0.1", tmpItem.sAlias, ref tStatus);
-                                    if (tStatus.Status > 1) {
+                                    if (tStatus.Status > (int)UA_JOB_STATUS_EX.UA_JS_REGISTERED) {
                                         try { ArchCntrl.ManualStop("127.0.0.1", tmpItem.sAlias); } catch (Exception ex1) { }
                                         System.Threading.Thread.Sleep(250);
                                     }
                                 }
                                 catch (Exception ex) { }
-                                AutoServerConfigLib.Manager m_AutoServerManager =
+                                AutoServerConfigLib.Manager autoServerConfigMgr =
                                     (AutoServerConfigLib.Manager)Application["AutoServerConfigCOMObject"];
-                                m_AutoServerManager.RemoveLiveBroadcast(tmpItem.sAlias);
+                                autoServerConfigMgr.RemoveLiveBroadcast(tmpItem.sAlias);
                                 UArchivalAdminLib.UArchivalAdmin UAAdmin =
                                     (UArchivalAdminLib.UArchivalAdmin)Application["ArchivalAdminCOMObject"];
                                 lock (UAAdmin) {
@@ -797,10 +797,10 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                             String sGroupFolderName = DBAccess.DeleteGroup(Application, sOperator, sGroup);
                             if (sGroupFolderName != "") {
                                 try {
-                                    AutoServerConfigLib.Manager m_AutoServerManager =
+                                    AutoServerConfigLib.Manager autoServerConfigMgr =
                                         (AutoServerConfigLib.Manager)Application["AutoServerConfigCOMObject"];
-                                    m_AutoServerManager.RemoveVirtualFolder(sGroupFolderName + "_s");
-                                    m_AutoServerManager.RemoveVirtualFolder(sGroupFolderName + "_p");
+                                    autoServerConfigMgr.RemoveVirtualFolder(sGroupFolderName + "_s");
+                                    autoServerConfigMgr.RemoveVirtualFolder(sGroupFolderName + "_p");
                                 }
                                 catch (Exception ex) { }
                             }
@@ -1049,15 +1049,15 @@ public class State : System.Web.UI.Page, System.Web.SessionState.IRequiresSessio
                                     }
                                 }
                                 if (bCreateDynGroup) {
-                                    String sNumber = ""; String sName = "";
-                                    SessionUtils.EnsureVirtualFolder(Application, "***", ref sNumber, ref sName);
-                                    DBAccess.AddNewGroup(Application, Session["Userowner"].ToString(), "***", "none", egVisLevel, sName, sNumber, Definitions.PlayerType.UMPUnicastTCP);
+                                    String sArchPath = ""; String sVirtFolder = "";
+                                    SessionUtils.EnsureVirtualFolder(Application, "***", ref sArchPath, ref sVirtFolder);
+                                    DBAccess.AddNewGroup(Application, Session["Userowner"].ToString(), "***", "none", egVisLevel, sVirtFolder, sArchPath, Definitions.PlayerType.UMPUnicastTCP);
                                 }
 
                                 String sCamAlias = "uVMS_" + System.Guid.NewGuid().ToString().Remove(8, 16);
-                                AutoServerConfigLib.Manager m_AutoServerManager =
+                                AutoServerConfigLib.Manager autoServerConfigMgr =
                                     (AutoServerConfigLib.Manager)Application["AutoServerConfigCOMObject"];
-                                m_AutoServerManager.AddDynamicLiveBroadcast(sCamAlias, Session["Username"].ToString(), true, true, true, -1, 4, 0, Session["Username"].ToString(), true, "", "", "");
+                                autoServerConfigMgr.AddDynamicLiveBroadcast(sCamAlias, Session["Username"].ToString(), true, true, true, -1, 4, 0, Session["Username"].ToString(), true, "", "", "");
                                 DBAccess.AddNewCamera(Application, Session["Userowner"].ToString(), "***", sCamAlias,
                                     Session["Username"].ToString(), egVisLevel, "DYNAMIC\ncam\nPWD=" + Session["Username"].ToString() + "\ncam\nREALTIME=1", "none", Definitions.PlayerType.UMPUnicastTCP);
 
